@@ -1,0 +1,538 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using MelonLoader;
+using UnityEngine;
+using Il2Cpp;
+using Il2CppActiveRagdoll;
+using Il2CppHurricaneVR.Framework.Core.HandPoser;
+
+namespace WolverineClaws;
+
+public partial class ClawsMod : MelonMod
+{
+    // Drive test: moves a ragdoll's body part in front of the knuckles, then pushes the
+    // tracked controller through it (stab, slash or both) and reports what the game cut.
+    private sealed partial class ag : IEnumerator<object>, IEnumerator, IDisposable
+    {
+        /// <summary>
+        /// Inner step sequence, created on the first MoveNext only; later calls advance it and copy
+        /// its current value out.
+        /// </summary>
+        IEnumerator<object> _steps;
+
+        bool IEnumerator.MoveNext() {
+            if (_steps == null) {
+                // A state other than zero means the sequence has already started or ended, so a
+                // second start yields nothing.
+                if (dz != 0) return false;
+                dz = -1;
+                _steps = Steps();
+            }
+            if (!_steps.MoveNext()) return false;
+            ea = _steps.Current;
+            return true;
+        }
+
+        IEnumerator<object> Steps() {
+            ClawsMod mod = eb;
+            ec.ci = eb;
+            mod.ListBodies();
+            ed = $"stabfix={!mod._oldStab} sharp={(ClawSharpness.Disabled ? "old" : "new")} lock={!mod._noLock}";
+            // A second measurement happens after the body move and the wait, because the hand may
+            // have moved while physics settled.
+            if (!mod.MeasureKnuckles(s, out ee, false)) {
+                mod.LoggerInstance.Msg("DRIVE no hand");
+                yield break;
+            }
+            SliceableBodyPart target = null;
+            ef = null;
+            // Part names are compared in lower case, so the variable must be given in lower case
+            // to match.
+            string partName = Environment.GetEnvironmentVariable("WC_DRIVEPART") ?? "middlechest";
+            foreach (StickHealth health in UnityEngine.Object.FindObjectsByType<StickHealth>(FindObjectsSortMode.None)) {
+                if (health == null || !health.gameObject.activeInHierarchy) continue;
+                foreach (SliceableBodyPart part in health.GetComponentsInChildren<SliceableBodyPart>()) {
+                    if (part.name.ToLower() == partName) {
+                        target = part;
+                        break;
+                    }
+                }
+                if (target != null) {
+                    Transform ht = health.transform;
+                    // The body root is taken two levels above the health component when both
+                    // parents exist, otherwise the health transform itself.
+                    ef = ht.parent != null && ht.parent.parent != null ? ht.parent.parent : ht;
+                    break;
+                }
+            }
+            if (target == null) {
+                mod.LoggerInstance.Msg("DRIVE no target");
+                yield break;
+            }
+            ec.col = target.GetComponentInChildren<Collider>();
+            eg = 0;
+            eh = 0;
+            // Rigidbody, kinematic and joint counts are logged with the result, so a cut that left
+            // the body pinned or whole can be told apart from a missed hit.
+            foreach (Rigidbody rb in ef.GetComponentsInChildren<Rigidbody>()) {
+                eh++;
+                if (rb.isKinematic) eg++;
+            }
+            ei = ef.GetComponentsInChildren<UnityEngine.Joint>().Length;
+            ec.dir = ee.Dir;
+            ej = Environment.GetEnvironmentVariable("WC_DRIVEMODE") ?? "both";
+            Vector3 bodyPos = ef.position;
+            // A slash places the target 0.2 m ahead of the knuckle centre and any other mode 0.4 m
+            // ahead, measured along the claw direction.
+            Vector3 aim = ee.Centre + ec.dir * (ej == "slash" ? 0.2f : 0.4f);
+            // The whole body is shifted by the offset between the aim point and the collider's
+            // bounds centre, so the chosen part lands on the aim point.
+            ef.position = bodyPos + (aim - ec.col.bounds.center);
+            // Colliders are synced straight away so the later raycast sees the moved body rather
+            // than its old pose.
+            Physics.SyncTransforms();
+            ek = Time.time + 0.3f;
+            while (Time.time < ek) yield return null;
+
+            if (!mod.MeasureKnuckles(s, out ee, false)) yield break;
+            ec.dir = ee.Dir;
+            // The ray starts 0.2 m behind the knuckles, so a surface just at or behind them is
+            // still found. The ray reaches 2 m.
+            ec.hasEntry = ec.col.Raycast(new Ray(ee.Centre - ec.dir * 0.2f, ec.dir), out RaycastHit hit, 2f);
+            // The entry is kept as a distance along the claw direction. For example, a hit 0.35 m
+            // further along that direction than the knuckle centre logs as "35 cm".
+            ec.entryT = ec.hasEntry ? Vector3.Dot(hit.point, ec.dir) : float.NaN;
+            string surface = ec.hasEntry
+                ? ((ec.entryT - Vector3.Dot(ee.Centre, ec.dir)) * 100f).ToString("F0") + " cm"
+                : "?";
+            mod.LoggerInstance.Msg($"DRIVE body '{ef.name}' rbs={eh} kinematic={eg} joints={ei}; chest surface {surface} in front of the knuckles; {ed}");
+
+            el = s.Hand.TrackedController;
+            em = new List<Behaviour>();
+            foreach (Behaviour w in el.GetComponents<Behaviour>()) {
+                string typeName = w.GetIl2CppType().Name;
+                // Drivers are chosen by Il2Cpp type name. Any enabled behaviour whose type name
+                // holds "Pose" or "Track" is switched off so it cannot overwrite the position set
+                // here, and is recorded for re-enabling.
+                if (w.enabled && (typeName.Contains("Pose") || typeName.Contains("Track"))) {
+                    w.enabled = false;
+                    em.Add(w);
+                }
+            }
+            en = el.position;
+            eo = el.rotation;
+            ec.b1 = obj.transform.Find("Colliders/Blade1");
+            ep = obj.GetComponent<SharpWeaponManager>();
+            ec.L = mod._clawLength.Value;
+            eq = 0f;
+
+            // The stab runs in "stab" and "both" modes. Only "slash" skips it.
+            if (ej != "slash") {
+                ClawSharpness.ResetCounters();
+                eu = -999f;
+                ev = 0;
+                eq = Time.time;
+                while (Time.time - eq < 0.85f) {
+                    // The push ramps from 0 to 0.5 m over 0.25 s, then holds for the rest of the
+                    // 0.85 s window so the game can register the cut.
+                    float push = Mathf.Clamp01((Time.time - eq) / 0.25f);
+                    el.position = en + ec.dir * (0.5f * push);
+                    el.rotation = eo;
+                    // The deepest tip is tracked from -999 cm, so the log shows -999 if no frame
+                    // reported a depth.
+                    eu = Mathf.Max(eu, mod.bd(ref ec));
+                    if (ep != null && ep.slashInfos is not null) {
+                        ev = Math.Max(ev, ep.slashInfos.Count);
+                    }
+                    yield return null;
+                }
+                mod.LoggerInstance.Msg($"DRIVE STAB: deepest tip {eu:F1} cm past the chest surface, active cut joints max={ev}, game cut events slashes={ClawSharpness.Slashes} slices={ClawSharpness.Slices}, lock skipped {s.SkippedInCut} corrections in the cut; {ed}");
+                mod._shotW = 1280;
+                mod._shotH = 960;
+                mod.Shot(ee.Centre + ec.dir * 0.3f + ee.Axis * 0.6f + Vector3.up * 0.2f, ee.Centre + ec.dir * 0.35f,
+                    ClawsMod.ShotDir + "\\drive_stab_" + (mod._oldStab ? "old" : "new") + ".png", Vector3.up, 50f);
+                eq = Time.time;
+                while (Time.time - eq < 0.4f) {
+                    // The pull-back runs from 0.5 m to 0 over 0.3 s, always offset 0.1 m behind
+                    // the start, so the blades leave the body.
+                    el.position = en + ec.dir * (0.5f * (1f - Mathf.Clamp01((Time.time - eq) / 0.3f))) - ec.dir * 0.1f;
+                    yield return null;
+                }
+            }
+
+            // Stab-only mode restores the controller and drivers here, because the slash section
+            // below would otherwise do it.
+            if (ej == "stab") {
+                el.position = en;
+                el.rotation = eo;
+                foreach (Behaviour paused in em) {
+                    if (paused != null) paused.enabled = true;
+                }
+                mod.LoggerInstance.Msg("DRIVE test done");
+                yield break;
+            }
+
+            // Counters are reset again so the slash log counts only slash events and not those
+            // left from the stab.
+            ClawSharpness.ResetCounters();
+            er = -ee.Dorsal;
+            // The slash starts 0.35 m to the palm side. In "both" mode it also starts 0.25 m
+            // forward, so it cuts where the stab went in.
+            es = en + (ej == "slash" ? Vector3.zero : ec.dir * 0.25f) - er * 0.35f;
+            eq = Time.time;
+            while (Time.time - eq < 0.25f) {
+                el.position = Vector3.Lerp(en, es, (Time.time - eq) / 0.25f);
+                yield return null;
+            }
+            ec.side = Vector3.Cross(ec.dir, Vector3.up).normalized;
+            mod.be("slash0_before", ref ec);
+            eq = Time.time;
+            et = false;
+            while (Time.time - eq < 0.6f) {
+                // The 0.7 m sweep completes in 0.22 s and the rest of the 0.6 s window lets the
+                // cut resolve. The mid capture fires once, at half sweep.
+                float sweep = Mathf.Clamp01((Time.time - eq) / 0.22f);
+                el.position = es + er * (0.7f * sweep);
+                if (!et && sweep >= 0.5f) {
+                    et = true;
+                    mod.be("slash1_mid", ref ec);
+                }
+                yield return null;
+            }
+            mod.be("slash2_after", ref ec);
+            // -1 in the log means no body root was found.
+            int jointsAfter = ef != null ? ef.GetComponentsInChildren<UnityEngine.Joint>().Length : -1;
+            mod.LoggerInstance.Msg($"DRIVE SLASH: game cut events slashes={ClawSharpness.Slashes} slices={ClawSharpness.Slices}, body joints {ei} -> {jointsAfter}, parts softened {ClawSharpness.SoftenedCount}; {ed}");
+            mod.Shot(ee.Centre + ec.dir * 0.3f + ee.Axis * 0.6f + Vector3.up * 0.2f, ee.Centre + ec.dir * 0.35f,
+                ClawsMod.ShotDir + "\\drive_slash_" + (mod._oldStab ? "old" : "new") + ".png", Vector3.up, 50f);
+            el.position = en;
+            el.rotation = eo;
+            foreach (Behaviour paused in em) {
+                if (paused != null) paused.enabled = true;
+            }
+            mod.LoggerInstance.Msg("DRIVE test done");
+        }
+
+        object IEnumerator<object>.Current => ea;
+
+        /// <summary>
+        /// Steps are one-shot, so the sequence cannot be reset.
+        /// </summary>
+        void IEnumerator.Reset() {
+            throw new NotSupportedException();
+        }
+
+        object IEnumerator.Current => ea;
+    }
+
+    // Icon test: frames the claws and hand from six hero angles, then paints blood on the
+    // blades and shoots the same angles again.
+    private sealed class aj : IEnumerator<object>, IEnumerator, IDisposable
+    {
+        int _state;
+        object _current;
+        public ClawsMod fm;
+        public Side s;
+        public GameObject obj;
+        aa _view;
+        int _frame;
+        float _bloodUntil;
+        IEnumerator<object> _steps;
+
+        public aj(int state) {
+            _state = state;
+        }
+
+        void IDisposable.Dispose() {
+        }
+
+        bool IEnumerator.MoveNext() {
+            if (_steps == null) {
+                if (_state != 0) return false;
+                _state = -1;
+                _steps = Steps();
+            }
+            if (!_steps.MoveNext()) return false;
+            _current = _steps.Current;
+            return true;
+        }
+
+        IEnumerator<object> Steps() {
+            ClawsMod mod = fm;
+            _view.cg = fm;
+            // Sixty physics steps pass before measuring, so the claws have settled on the hand.
+            for (_frame = 0; _frame < 60; _frame++) yield return new WaitForFixedUpdate();
+
+            if (!mod.MeasureKnuckles(s, out ClawAnchor anchor, false)) {
+                mod.LoggerInstance.Msg("ICON no hand");
+                yield break;
+            }
+            HVRHandAnimator animator = s.Hand.HandAnimator;
+            HVRPosableHand hand = animator != null ? animator.Hand : null;
+            if (hand == null) {
+                hand = s.Hand.GetComponentInChildren<HVRPosableHand>();
+            }
+            var renderers = new List<Renderer>(obj.GetComponentsInChildren<Renderer>());
+            int clawRenderers = renderers.Count;
+            var handNames = new List<string>();
+            // Walks up from the posable hand until some ancestor yields renderers outside the
+            // claws. That first level's renderers count as the hand.
+            for (Transform t = hand != null ? hand.transform : null; t != null && handNames.Count == 0; t = t.parent) {
+                foreach (Renderer r in t.GetComponentsInChildren<Renderer>()) {
+                    if (!r.transform.IsChildOf(obj.transform)) {
+                        renderers.Add(r);
+                        handNames.Add(r.name);
+                    }
+                }
+            }
+            _view.mask = 0;
+            _view.mine = new HashSet<nint>();
+            foreach (Renderer r in renderers) {
+                // The layer mask and the renderer pointer set together let the view render only
+                // the claws and hand.
+                _view.mask |= 1 << r.gameObject.layer;
+                _view.mine.Add(r.Pointer);
+            }
+            var layers = new List<string>();
+            for (int layer = 0; layer < 32; layer++) {
+                if ((_view.mask & 1 << layer) != 0) layers.Add(LayerMask.LayerToName(layer));
+            }
+            mod.LoggerInstance.Msg($"ICON claws {clawRenderers} renderers, hand: {string.Join(", ", handNames)}; layers {string.Join(", ", layers)}");
+
+            float length = mod._clawLength.Value;
+            Vector3 tip = obj.transform.Find("Colliders/Blade1").TransformPoint(ClawVisuals.TipLocal(length));
+            // The view centre is 42% of the way from the knuckle centre to the tip of Blade1.
+            _view.centre = Vector3.Lerp(anchor.Centre, tip, 0.42f);
+            _view.up = anchor.Dir;
+            Vector3 dorsal = anchor.Dorsal;
+            Vector3 axis = anchor.Axis;
+            _view.views = new (string, Vector3, float, float, float)[] {
+                ("hero_a", (dorsal + axis * 0.35f).normalized, 0.44f, 40f, 38f),
+                ("hero_b", (dorsal - axis * 0.35f).normalized, 0.44f, 40f, -38f),
+                ("hero_c", (dorsal * 0.9f + axis * 0.45f - _view.up * 0.3f).normalized, 0.44f, 40f, 34f),
+                ("hero_d", (dorsal * 0.9f - axis * 0.45f - _view.up * 0.3f).normalized, 0.44f, 40f, -34f),
+                ("hero_e", (dorsal + axis * 0.7f).normalized, 0.44f, 40f, 40f),
+                ("hero_f", (dorsal - axis * 0.7f).normalized, 0.44f, 40f, -40f),
+            };
+            mod._shotW = 1024;
+            mod._shotH = 1024;
+            mod.bg("", ref _view);
+
+            WoundPainter painter = obj.GetComponent<WoundPainter>();
+            Brush brush = painter != null ? painter.brush : null;
+            // Without a brush, only the clean shots are taken.
+            if (brush is null) {
+                mod.LoggerInstance.Msg("ICON test done");
+                yield break;
+            }
+            // Blades are looked up as Blade0 to Blade2. A missing blade or paint target is
+            // skipped.
+            for (int blade = 0; blade < 3; blade++) {
+                Transform bladeTr = obj.transform.Find($"Colliders/Blade{blade}");
+                PaintTarget paintTarget = bladeTr != null ? bladeTr.GetComponent<PaintTarget>() : null;
+                if (paintTarget == null) continue;
+                for (int face = -1; face <= 1; face += 2) {
+                    for (int k = 0; k < 4; k++) {
+                        // Four spots per face start at 68% of the length, 8% apart, with each
+                        // blade shifted 2% more. They are capped at 97% so no spot passes the tip.
+                        float along = 0.68f + k * 0.08f + blade * 0.02f;
+                        Vector3 normal = bladeTr.right * face;
+                        // Points are lifted 2.6 mm off the face along its normal.
+                        Vector3 point = bladeTr.TransformPoint(ClawVisuals.MidLocal(Mathf.Min(along, 0.97f), length)) + normal * 0.0026f;
+                        // A failed paint is ignored so one bad spot does not stop the shots.
+                        try {
+                            PaintTarget.ForcePaintObject(paintTarget, point, normal, brush);
+                        } catch {
+                        }
+                    }
+                }
+            }
+            // Paint gets 0.8 s to appear before the blood shots are taken.
+            _bloodUntil = Time.time + 0.8f;
+            while (Time.time < _bloodUntil) yield return null;
+            mod.bg("_blood", ref _view);
+            mod.LoggerInstance.Msg("ICON test done");
+        }
+
+        object IEnumerator<object>.Current => _current;
+
+        void IEnumerator.Reset() {
+            throw new NotSupportedException();
+        }
+
+        object IEnumerator.Current => _current;
+    }
+
+    // Swing test: drives the tracked controller through a fast figure for five seconds and
+    // reports how far the claws drifted from the hand.
+    private sealed class ar : IEnumerator<object>, IEnumerator, IDisposable
+    {
+        int _state;
+        object _current;
+        public GameObject obj;
+        public ClawsMod hy;
+        public Side s;
+        q _swing;
+        Transform _controller;
+        List<Behaviour> _paused;
+        Vector3 _startPos;
+        Quaternion _startRot;
+        float _nextSample;
+        float _start;
+        float _settleUntil;
+        IEnumerator<object> _steps;
+
+        public ar(int state) {
+            _state = state;
+        }
+
+        void IDisposable.Dispose() {
+        }
+
+        bool IEnumerator.MoveNext() {
+            if (_steps == null) {
+                if (_state != 0) return false;
+                _state = -1;
+                _steps = Steps();
+            }
+            if (!_steps.MoveNext()) return false;
+            _current = _steps.Current;
+            return true;
+        }
+
+        IEnumerator<object> Steps() {
+            ClawsMod mod = hy;
+            _swing.obj = obj;
+            _swing.cf = hy;
+            _swing.s = s;
+            _controller = _swing.s.Hand.TrackedController;
+            if (_controller == null) {
+                mod.LoggerInstance.Warning("SWING: no tracked controller");
+                yield break;
+            }
+            _paused = new List<Behaviour>();
+            foreach (Behaviour b in _controller.GetComponents<Behaviour>()) {
+                string typeName = b.GetIl2CppType().Name;
+                if (b.enabled && (typeName.Contains("Pose") || typeName.Contains("Track"))) {
+                    b.enabled = false;
+                    _paused.Add(b);
+                }
+            }
+            mod.LoggerInstance.Msg($"SWING controller '{_controller.name}', paused drivers: {string.Join(", ", _paused.Select(d => d.GetIl2CppType().Name))}  lock={!mod._noLock}");
+            _startPos = _controller.position;
+            _startRot = _controller.rotation;
+            _swing.worstD = 0f;
+            _swing.worstA = 0f;
+            _nextSample = 0f;
+            mod._swingActive = true;
+            mod._renderedWorstD = 0f;
+            mod._renderedWorstA = 0f;
+            mod._renderedSamples = 0;
+            _start = Time.time;
+            while (Time.time - _start < 5f) {
+                // The swing stops early if the claws were destroyed or replaced on this side.
+                if (_swing.obj == null || _swing.s.Claws != _swing.obj) break;
+                float t = Time.time - _start;
+                float tau = 6.2831855f;
+                // Circle in x/y at 0.8 Hz (0.3 m by 0.2 m) with a 0.5 Hz depth swing of 0.25 m,
+                // plus rotations up to 70, 50 and 90 degrees.
+                _controller.position = _startPos + new Vector3(Mathf.Sin(tau * 0.8f * t) * 0.3f, Mathf.Cos(tau * 0.8f * t) * 0.2f, Mathf.Sin(tau * 0.5f * t) * 0.25f);
+                _controller.rotation = _startRot * Quaternion.Euler(Mathf.Sin(tau * 0.6f * t) * 70f, Mathf.Sin(tau * 0.9f * t) * 50f, Mathf.Sin(tau * 0.7f * t) * 90f);
+                // Drift is sampled every 0.5 s while moving, so about ten samples are taken.
+                if (t >= _nextSample) {
+                    mod.bf("moving", t, ref _swing);
+                    _nextSample += 0.5f;
+                }
+                yield return null;
+            }
+            _settleUntil = Time.time + 1.5f;
+            // The controller is held at its start pose for 1.5 s so the settled sample shows
+            // leftover drift.
+            while (Time.time < _settleUntil) {
+                _controller.position = _startPos;
+                _controller.rotation = _startRot;
+                yield return null;
+            }
+            mod.bf("settled", Time.time - _start, ref _swing);
+            mod._swingActive = false;
+            mod.LoggerInstance.Msg($"SWING worst drift {_swing.worstD:F1} cm, worst angle {_swing.worstA:F1} deg (before the frame's correction, lock={!mod._noLock})");
+            // The frame rate is rendered frames divided by the whole time, including settling.
+            mod.LoggerInstance.Msg($"SWING AS DRAWN: worst drift {mod._renderedWorstD:F1} cm, worst angle {mod._renderedWorstA:F1} deg over {mod._renderedSamples} frames, {mod._renderedSamples / (Time.time - _start):F0} fps");
+            if (_swing.obj != null && mod.MeasureKnuckles(_swing.s, out ClawAnchor anchor, false)) {
+                mod._shotW = 1280;
+                mod._shotH = 960;
+                mod.Shot(anchor.Centre - anchor.Axis * 0.4f + anchor.Dir * 0.15f + anchor.Dorsal * 0.1f, anchor.Centre + anchor.Dir * 0.15f,
+                    ClawsMod.ShotDir + "\\swing_after_" + (mod._noLock ? "nolock" : "lock") + ".png", anchor.Dorsal, 45f);
+            }
+            foreach (Behaviour b in _paused) {
+                if (b != null) b.enabled = true;
+            }
+            mod.LoggerInstance.Msg("SWING test done");
+        }
+
+        object IEnumerator<object>.Current => _current;
+
+        void IEnumerator.Reset() {
+            throw new NotSupportedException();
+        }
+
+        object IEnumerator.Current => _current;
+    }
+
+    private struct q
+    {
+        public GameObject obj;
+        public ClawsMod cf;
+        public Side s;
+        public float worstD;
+        public float worstA;
+    }
+
+    private struct aa
+    {
+        public int mask;
+        public HashSet<nint> mine;
+        public (string, Vector3, float, float, float)[] views;
+        public Vector3 up;
+        public ClawsMod cg;
+        public Vector3 centre;
+    }
+
+    private struct ad
+    {
+        public bool hasEntry;
+        public Transform b1;
+        public float L;
+        public Vector3 dir;
+        public float entryT;
+        public Collider col;
+        public ClawsMod ci;
+        public Vector3 side;
+    }
+
+    private struct ClawAnchor
+    {
+        public Vector3[] Base;
+        public Quaternion[] Rot;
+        public Vector3 Dir;
+        public float Span;
+        public Vector3 Centre;
+        public Vector3 Axis;
+        public Vector3 Dorsal;
+        public Transform Ref;
+        public float Curl;
+    }
+
+    private enum ClawBtn
+    {
+        BY,
+        AX,
+        Menu,
+        Trackpad,
+        StickClick,
+        FistTrigger,
+        KeyboardOnly,
+    }
+}
