@@ -295,7 +295,7 @@ namespace WolverineClaws
             return f != null && f.Root != null ? new Vector3?(f.Root.position) : null;
         }
 
-        private bool MeasureKnuckles(Side s, out ClawAnchor a, bool log)
+        private bool MeasureKnuckles(Side s, out ClawAnchor a, bool log = false)
         {
             a = default(ClawAnchor);
             HVRPosableHand ph = s.Hand.HandAnimator != null ? s.Hand.HandAnimator.Hand : null;

@@ -10,7 +10,6 @@ using Il2CppInterop.Runtime;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Rendering;
 
 namespace WolverineClaws
 {
@@ -116,6 +115,18 @@ namespace WolverineClaws
             Shot(centre - outward * 0.012f + blade.up * 0.33f, centre - outward * 0.002f, ShotDir + "\\blood_inner_face.png", up, 40f);
             Shot(centre + outward * 0.12f + up * 0.01f, centre, ShotDir + "\\blood_outer_close.png", up, 30f);
             LoggerInstance.Msg("BLOOD test done");
+        }
+
+        private void LogMaterial(string label, Material m)
+        {
+            if (m == null) { LoggerInstance.Msg("BLOOD material " + label + ": none"); return; }
+            var sb = new StringBuilder($"BLOOD material {label}: '{m.name}' shader '{(m.shader != null ? m.shader.name : "none")}' keywords [{string.Join(" ", m.shaderKeywords)}]");
+            foreach (string p in m.GetTexturePropertyNames())
+            {
+                var t = m.GetTexture(p);
+                sb.Append($" {p}={(t != null ? t.name : "none")}");
+            }
+            LoggerInstance.Msg(sb.ToString());
         }
 
         private void ListBodies()

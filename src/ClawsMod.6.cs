@@ -7,15 +7,11 @@ using System.Text;
 using HarmonyLib;
 using Il2CppHurricaneVR.Framework.Core;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
-using Il2CppHurricaneVR.Framework.Core.Player;
 using Il2CppHurricaneVR.Framework.Shared;
-using Il2CppHurricaneVR.Framework.Weapons;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Runtime;
 using Il2Cpp;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 using Quaternion = UnityEngine.Quaternion;
 using Random = UnityEngine.Random;
@@ -240,5 +236,7 @@ public partial class ClawsMod : MelonMod
         public int Button = -1;
         public Vector3[] AnchorPos = new Vector3[3];
         public Quaternion[] AnchorRot = new Quaternion[3];
+
+        public Side(bool left) => Left = left;
     }
 }

@@ -227,6 +227,94 @@ public partial class ClawsMod : MelonMod
         object IEnumerator.Current => ea;
     }
 
+    private sealed partial class ag
+    {
+        int dz;
+        object ea;
+        public ClawsMod eb;
+        ad ec;
+        string ed;
+        ClawAnchor ee;
+        Transform ef;
+        int eg;
+        int eh;
+        int ei;
+        string ej;
+        float ek;
+        Transform el;
+        List<Behaviour> em;
+        Vector3 en;
+        Quaternion eo;
+        SharpWeaponManager ep;
+        float eq;
+        Vector3 er;
+        Vector3 es;
+        bool et;
+        float eu;
+        int ev;
+        public Side s;
+        public GameObject obj;
+
+        public ag(int state) {
+            dz = state;
+        }
+
+        void IDisposable.Dispose() {
+        }
+    }
+
+    private IEnumerator DriveTest(Side s, GameObject obj) => new ag(0) { eb = this, s = s, obj = obj };
+
+    private IEnumerator SwingTest(Side s, GameObject obj) => new ar(0) { hy = this, s = s, obj = obj };
+
+    private IEnumerator IconShots(Side s, GameObject obj) => new aj(0) { fm = this, s = s, obj = obj };
+
+    // How far the middle blade's tip is past the chest surface along the drive, in cm; -999 with no surface.
+    private float bd(ref ad d) {
+        if (!d.hasEntry || d.b1 == null) return -999f;
+        return (Vector3.Dot(d.b1.TransformPoint(ClawVisuals.TipLocal(d.L)), d.dir) - d.entryT) * 100f;
+    }
+
+    // A slash snapshot: where the middle blade's tip is against the target, and a shot of it from the side.
+    private void be(string tag, ref ad d) {
+        if (d.b1 == null || d.col == null) return;
+        Vector3 tip = d.b1.TransformPoint(ClawVisuals.TipLocal(d.L));
+        Bounds b = d.col.bounds;
+        LoggerInstance.Msg($"DRIVE {tag}: tip {(b.Contains(tip) ? "inside" : "outside")} '{d.col.name}', {Vector3.Distance(tip, b.center) * 100f:F1} cm from its centre");
+        Shot(b.center + d.side * 0.6f + Vector3.up * 0.1f, b.center, ShotDir + "\\drive_" + tag + ".png", Vector3.up, 50f);
+    }
+
+    // A swing sample: how far blade 1 sits from its knuckle base and direction, as SampleRendered measures.
+    private void bf(string label, float t, ref q w) {
+        if (w.obj == null || !MeasureKnuckles(w.s, out ClawAnchor a, false)) return;
+        Transform b = w.obj.transform.Find("Colliders/Blade1");
+        if (b == null) return;
+        float d = Vector3.Distance(b.position, a.Base[1]) * 100f;
+        float angle = Vector3.Angle(b.up, a.Dir);
+        w.worstD = Mathf.Max(w.worstD, d);
+        w.worstA = Mathf.Max(w.worstA, angle);
+        LoggerInstance.Msg($"SWING {label} t={t:F2}s: blade 1 {d:F1} cm and {angle:F1} deg off its knuckle anchor");
+    }
+
+    // The icon shots: only the mask's layers are drawn, and what is on them but not the claws or hand is hidden.
+    private void bg(string suffix, ref aa v) {
+        var hidden = new List<Renderer>();
+        foreach (Renderer r in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)) {
+            if (r.enabled && (v.mask & 1 << r.gameObject.layer) != 0 && !v.mine.Contains(r.Pointer)) {
+                r.enabled = false;
+                hidden.Add(r);
+            }
+        }
+        foreach ((string name, Vector3 dir, float dist, float fov, float roll) in v.views) {
+            Vector3 from = v.centre + dir * dist;
+            Vector3 up = Quaternion.AngleAxis(roll, v.centre - from) * v.up;
+            ShotIsolated(from, v.centre, ShotDir + "\\icon_" + name + suffix + ".png", up, fov, v.mask);
+        }
+        foreach (Renderer r in hidden) {
+            if (r != null) r.enabled = true;
+        }
+    }
+
     // Icon test: frames the claws and hand from six hero angles, then paints blood on the
     // blades and shoots the same angles again.
     private sealed class aj : IEnumerator<object>, IEnumerator, IDisposable

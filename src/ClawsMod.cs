@@ -4,13 +4,14 @@ using Il2Cpp;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
 using Il2CppHurricaneVR.Framework.Core.Stabbing;
 using Il2CppHurricaneVR.Framework.ControllerInput;
-using Il2CppHurricaneVR.Framework.Interactables;
 using Il2CppHurricaneVR.Framework.Shared;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
+
+[assembly: MelonInfo(typeof(WolverineClaws.ClawsMod), "WolverineClaws", "1.0.0", "WolverineClaws")]
 
 namespace WolverineClaws;
 
@@ -78,7 +79,7 @@ public partial class ClawsMod : MelonMod
     // test modes, each switched on by its WC_* environment variable
     private readonly bool _photo = Environment.GetEnvironmentVariable("WC_PHOTO") == "1";
     private readonly bool _bloodTest = Environment.GetEnvironmentVariable("WC_BLOODTEST") == "1";
-    private readonly bool _driveTest = Environment.GetEnvironmentVariable("WC_DRIVETEST") == "1";
+    private readonly bool _driveTest = Environment.GetEnvironmentVariable("WC_DRIVETEST") is "1" or "2" or "3" or "4" or "5";
     private readonly bool _slashTest = Environment.GetEnvironmentVariable("WC_SLASHTEST") == "1";
     private readonly bool _hitTest = Environment.GetEnvironmentVariable("WC_HITTEST") == "1";
     private readonly bool _swingTest = Environment.GetEnvironmentVariable("WC_SWINGTEST") == "1";
@@ -118,6 +119,19 @@ public partial class ClawsMod : MelonMod
                 }
                 catch { }
             }
+        }
+        LoggerInstance.Msg(sb.ToString());
+    }
+
+    // WC_INPUTMAP=1 lists every input device the input system knows with the path of each of its controls, so a
+    // controller's buttons can be matched to the ClawButton setting.
+    private void DumpInputMap()
+    {
+        var sb = new System.Text.StringBuilder("INPUTMAP\n");
+        foreach (var d in InputSystem.devices)
+        {
+            sb.Append($"  {d.name} ({d.path})\n");
+            foreach (var c in d.allControls) sb.Append($"      {c.path}\n");
         }
         LoggerInstance.Msg(sb.ToString());
     }
