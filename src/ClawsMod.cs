@@ -83,7 +83,7 @@ public partial class ClawsMod : MelonMod
     private readonly bool _slashTest = Environment.GetEnvironmentVariable("WC_SLASHTEST") == "1";
     private readonly bool _hitTest = Environment.GetEnvironmentVariable("WC_HITTEST") == "1";
     private readonly bool _swingTest = Environment.GetEnvironmentVariable("WC_SWINGTEST") == "1";
-    private int _shotW, _shotH;
+    private int _shotW = 1280, _shotH = 960;
 
     // WC_BUTTONSCAN=1 lists every button-event and control behaviour in the scene with its persistent UnityEvent
     // listeners.
@@ -327,7 +327,7 @@ public partial class ClawsMod : MelonMod
 
     public override void OnUpdate()
     {
-        if (!_perf) { UpdateCore(); return; }
+        if (!_perf && !_perfOnly) { UpdateCore(); return; }
         if (_perfOnly)
         {
             // frame time only; the mod's own update is skipped

@@ -279,18 +279,29 @@ namespace Il2Cpp
         public Rigidbody directlyConnectedRb { get; set; }
         public bool setSliced { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
 
-        // Cuts the part off: its joint goes, it leaves the body with what hangs on it, and the cutter bleeds.
+        // parts cut this step, which leave their body at the start of the next one
+        private static readonly System.Collections.Generic.List<SliceableObject> Cut = new System.Collections.Generic.List<SliceableObject>();
+
+        // Cuts the part off: its joint goes, it can be cut no more, the cutter bleeds, and at the next physics step it
+        // leaves the body with what hangs on it.
         public void SliceObject(Plane plane, Vector3 point, Vector3 velocity, Rigidbody cutterRb,
             Il2CppReferenceArray<Collider> cutterColliders, Rigidbody connectedRb, float force)
         {
             if (setSliced || !canBeSliced) return;
             foreach (var j in GetComponents<Joint>()) Destroy(j);
-            transform.SetParent(null, true);
-            var rb = GetComponent<Rigidbody>();
-            if (rb != null) { rb.isKinematic = false; rb.velocity += plane.normal * force; }
+            canBeSliced = false;
             setSliced = true;
             sliceOnInputCustom?.Invoke();
             if (cutterRb != null) PaintTarget.Bleed(cutterRb.gameObject, point);
+            var rb = GetComponent<Rigidbody>();
+            if (rb != null) rb.velocity += plane.normal * force;
+            Cut.Add(this);
+        }
+
+        internal static void LeaveBodies()
+        {
+            foreach (var part in Cut) if (part != null) part.transform.SetParent(null, true);
+            Cut.Clear();
         }
     }
 

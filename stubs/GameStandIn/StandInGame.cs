@@ -58,15 +58,17 @@ namespace GameStandIn
             PlayerStaticReferences.playerHexaPelvisStatic = null;
         }
 
-        // The game's part of a physics step: trackers, then hands and what they hold, then the bodies, then the blades.
+        // The game's part of a physics step: trackers, then what the hands hold (held by a joint, it trails its hand by
+        // a step), then the hands, then the bodies, then the blades.
         public static void FixedStep(float dt)
         {
+            SliceableObject.LeaveBodies();
             foreach (var t in Object.FindObjectsByType<TrackedPoseDriver>(FindObjectsSortMode.None))
                 if (t.enabled) { t.transform.localPosition = t.DevicePosition; t.transform.localRotation = t.DeviceRotation; }
             var hands = Object.FindObjectsByType<HVRHandGrabber>(FindObjectsSortMode.None);
+            foreach (var h in hands) h.CarryHeld(dt);
             foreach (var h in hands)
                 h.GetComponent<Rigidbody>().DriveTo(h.TrackedController.position, h.TrackedController.rotation, dt);
-            foreach (var h in hands) h.CarryHeld(dt);
             Physics.Simulate(dt);
             foreach (var m in Object.FindObjectsByType<SharpWeaponManager>(FindObjectsSortMode.None)) m.Step();
         }
@@ -255,6 +257,7 @@ namespace GameStandIn
                     j.angularXMotion = j.angularYMotion = j.angularZMotion = ConfigurableJointMotion.Limited;
                 }
                 var p = g.AddComponent<SliceableBodyPart>();
+                p.canBeSliced = above != null;
                 p.boneIndex = bone++;
                 p.mainCollider = col;
                 p.directlyConnectedRb = above?.GetComponent<Rigidbody>();
