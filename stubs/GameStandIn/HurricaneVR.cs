@@ -165,13 +165,10 @@ namespace Il2CppHurricaneVR.Framework.Core.Stabbing
 {
     public class HVRStabberSettings : ScriptableObject
     {
-        public bool CanBeStabbed { get; set; } = true;
-        public float RequiredVelocity { get; set; } = 1.5f;
     }
 
     public class HVRStabbableSettings : ScriptableObject
     {
-        public bool CanBeStabbed { get; set; } = true;
         public float Damper { get; set; } = 100f;
     }
 

@@ -280,12 +280,6 @@ namespace Il2CppInterop.Runtime.Injection
     {
         private static readonly HashSet<Type> Registered = new HashSet<Type>();
 
-        // The registered types, for a test to see.
-        public static IReadOnlyCollection<Type> RegisteredTypes
-        {
-            get { lock (Registered) return new List<Type>(Registered); }
-        }
-
         public static void RegisterTypeInIl2Cpp<T>() where T : class
         {
             lock (Registered) Registered.Add(typeof(T));

@@ -148,17 +148,9 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
-        private readonly List<Action> _listeners = new List<Action>();
-
-        public void AddListener(Action call)
-        {
-            _listeners.Add(call);
-        }
-
-        // The runtime listeners, then each persistent one: its target's public parameterless method, when the target lives.
+        // Each persistent listener: its target's public parameterless method, when the target lives.
         public void Invoke()
         {
-            foreach (var call in _listeners.ToArray()) call();
             foreach (var (target, method) in Persistent.ToArray())
                 if (target != null)
                     target.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.Instance, null, System.Type.EmptyTypes, null)?.Invoke(target, null);

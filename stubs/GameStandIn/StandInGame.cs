@@ -94,6 +94,8 @@ namespace GameStandIn
             if (Resources.FindObjectsOfTypeAll<MeleeScriptableObject>().Any(s => s.name == "Katana")) return;
             LayerMask.Names[PlayerLayer] = "Player";
             LayerMask.Names[EnemyLayer] = "Enemy";
+            // the game's collision matrix keeps the player's own parts apart
+            Physics.IgnoreLayerCollision(PlayerLayer, PlayerLayer);
             var lit = new Shader("Universal Render Pipeline/Lit", "_BaseMap", "_MainTex", "_BaseColor", "_Color", "_MetallicGlossMap",
                 "_Metallic", "_Smoothness", "_GlossMapScale", "_SmoothnessTextureChannel", "_BumpMap", "_BumpScale", "_OcclusionMap",
                 "_OcclusionStrength", "_EmissionColor", "_DetailAlbedoMapScale", "_DetailNormalMapScale", "_SpecularHighlights", "_EnvironmentReflections");

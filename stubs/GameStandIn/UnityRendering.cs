@@ -164,9 +164,6 @@ namespace UnityEngine
             if (!HasAlpha) OpaqueAlpha(px);
         }
 
-        // A copy of the pixels, bottom row first.
-        public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
-
         // The upload to the GPU; makeNoLongerReadable drops the CPU copy, as Unity does.
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
@@ -308,13 +305,7 @@ namespace UnityEngine
         public int[] triangles
         {
             get => Copy(_triangles);
-            set
-            {
-                var t = Copy(value);
-                if (t.Length % 3 != 0) throw new ArgumentException("Mesh.triangles: the index count must be a multiple of 3");
-                if (t.Any(i => i < 0 || i >= _vertices.Length)) throw new ArgumentException("Mesh.triangles: some indices are referencing out of bounds vertices");
-                _triangles = t;
-            }
+            set => _triangles = Copy(value);
         }
 
         private static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
