@@ -75,9 +75,9 @@ internal sealed class Game
     }
 
     // a shot the mod wrote (it joins its paths with '\', as on Windows), and its size from the PNG header
-    public (int Width, int Height) Png(string shotDir, string name)
+    public (int Width, int Height) Png(string name)
     {
-        var bytes = File.ReadAllBytes(shotDir + "\\" + name);
+        var bytes = File.ReadAllBytes(ShotDir + "\\" + name);
         Assert.Equal(0x89, bytes[0]);
         int Int(int at) => bytes[at] << 24 | bytes[at + 1] << 16 | bytes[at + 2] << 8 | bytes[at + 3];
         return (Int(16), Int(20));

@@ -16,7 +16,7 @@ public class TestModeTests
         Assert.Contains("AUTOTEST L after retract: claws=False handGrabbing=False", game.Log);
         Assert.Contains("AUTOTEST R re-pop", game.Log);
         Assert.Contains("Blood ready on 3/3 claws", game.Log);
-        Assert.Equal((1280, 960), game.Png(game.ShotDir, "R_k_front.png"));
+        Assert.Equal((1280, 960), game.Png("R_k_front.png"));
     }
 
     [Fact]
@@ -35,7 +35,7 @@ public class TestModeTests
         Assert.Contains("BLOOD unpainted middle claw: 'Blade1' mats=1 [AdamantiumMetal | Universal Render Pipeline/Lit]", game.Log);
         Assert.Contains("BLOOD material claw: 'AdamantiumMetal' shader 'Universal Render Pipeline/Lit' keywords [_NORMALMAP _METALLICSPECGLOSSMAP]", game.Log);
         Assert.Contains("BLOOD test done", game.Log);
-        Assert.Equal((1280, 960), game.Png(game.ShotDir, "blood_outer_close.png"));
+        Assert.Equal((1280, 960), game.Png("blood_outer_close.png"));
     }
 
     [Fact]
@@ -74,7 +74,7 @@ public class TestModeTests
         var game = Game.AutoTest(6f, ("WC_DRIVETEST", "5"));
         Assert.Contains("ICON claws 4 renderers, hand: RightHandMesh; layers Default, Player", game.Log);
         Assert.Contains("ICON test done", game.Log);
-        Assert.Equal((1024, 1024), game.Png(game.ShotDir, "icon_hero_f_blood.png"));
+        Assert.Equal((1024, 1024), game.Png("icon_hero_f_blood.png"));
     }
 
     [Fact]

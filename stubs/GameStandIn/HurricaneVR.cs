@@ -114,6 +114,7 @@ namespace Il2CppHurricaneVR.Framework.Core.Grabbers
         // a held object follows the hand
         internal void CarryHeld(float dt)
         {
+            // a destroyed target only compares == null: let go of the reference too
             if (GrabbedTarget == null) { GrabbedTarget = null; return; }
             var p = transform.TransformPoint(HeldPosition);
             var r = transform.rotation * HeldRotation;

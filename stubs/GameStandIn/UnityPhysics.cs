@@ -212,7 +212,8 @@ namespace UnityEngine
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q)
         {
             var pts = Collider.Box(Vector3.zero, halfExtents * 2f).Select(p => center + orientation * p).ToList();
-            var box = new Bounds((pts.Aggregate(Vector3.Min) + pts.Aggregate(Vector3.Max)) * 0.5f, pts.Aggregate(Vector3.Max) - pts.Aggregate(Vector3.Min));
+            Vector3 lo = pts.Aggregate(Vector3.Min), hi = pts.Aggregate(Vector3.Max);
+            var box = new Bounds((lo + hi) * 0.5f, hi - lo);
             return Candidates(layerMask, q).Where(c => c.bounds.Intersects(box)).ToArray();
         }
 
