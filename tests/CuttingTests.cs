@@ -11,7 +11,7 @@ public class CuttingTests
     private static Game SweepThroughTheNeck(float seconds, params (string, string)[] env) =>
         Game.Run($"wait 0.3\nkey F8\nwait 1.5\nmove right 0.3 0.3 0.35 1\nwait 0.5\nmove right -0.6 0 0 {seconds}\nwait 1\n", env: env);
 
-    private static Renderer Blade(int i) => Game.Find("WolverineClaws_R").transform.Find($"Colliders/Blade{i}").GetComponent<Renderer>();
+    private static Renderer Blade(int i, char side = 'R') => Game.Find("WolverineClaws_" + side).transform.Find($"Colliders/Blade{i}").GetComponent<Renderer>();
 
     [Fact]
     public void AFastSweepCutsTheNeckOffAndTheBladesComeOutBloodyUntilThePaintIsWiped()
@@ -28,6 +28,13 @@ public class CuttingTests
         game.Then("clean\n");
         Assert.False(ClawBlood.IsBloody(Blade(1)));
         Assert.Equal("AdamantiumMetal", Blade(1).sharedMaterial.name);
+
+        // With both out, retracting the right claws leaves the left ones a live blood material; the second pop reuses the claw material.
+        game.Then("key F7\nwait 1.5\nkey F8\nmove left 0 0 0.3 1\nwait 0.5\nmove left 0.5 0 0 0.1\nwait 1\nkey F8\nwait 0.5\n");
+        Assert.True(ClawBlood.IsBloody(Blade(1, 'L')) && Blade(1, 'L').sharedMaterial != null);
+        Assert.Single(Regex.Matches(game.Log, "Claw material based on"));
+        game.Then("clean\n");
+        Assert.Equal("AdamantiumMetal", Blade(1, 'L').sharedMaterial.name);
     }
 
     [Theory]

@@ -211,11 +211,13 @@ namespace Il2Cpp
         // the splats painted on it since the last wipe
         public int Splats { get; private set; }
 
-        // Materials on a paint shader can take paint.
+        // Materials on a paint shader can take paint; the renderer gets its own copy of each, as Renderer.material gives.
         public void SetupPaint()
         {
             var r = GetComponent<Renderer>();
-            validMaterialCount = r == null ? 0 : r.sharedMaterials.Count(m => m != null && m.shader != null && m.shader.name.StartsWith("Shader Graphs/PaintCel"));
+            static bool Paintable(Material m) => m != null && m.shader != null && m.shader.name.StartsWith("Shader Graphs/PaintCel");
+            if (r != null) r.sharedMaterials = r.sharedMaterials.Select(m => Paintable(m) ? new Material(m) : m).ToArray();
+            validMaterialCount = r == null ? 0 : r.sharedMaterials.Count(Paintable);
             validTarget = validMaterialCount > 0;
             splatTex = new RenderTexture(paintTextureSize, paintTextureSize, 0) { name = "SplatTex" };
             worldPosTex = new RenderTexture(paintTextureSize, paintTextureSize, 0) { name = "WorldPosTex" };
