@@ -208,8 +208,6 @@ namespace Il2Cpp
         public RenderTexture splatTex { get; set; }
         public RenderTexture worldPosTex { get; set; }
         public bool bHasMeshCollider { get; set; }
-        // the splats painted on it since the last wipe
-        public int Splats { get; private set; }
 
         // Materials on a paint shader can take paint; the renderer gets its own copy of each, as Renderer.material gives.
         public void SetupPaint()
@@ -235,7 +233,6 @@ namespace Il2Cpp
         {
             if (target == null) return;
             if (!target.setupComplete) target.SetupPaint();
-            if (target.validTarget) target.Splats++;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -251,10 +248,7 @@ namespace Il2Cpp
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void ClearAllPaint()
-        {
-            foreach (var t in Resources.FindObjectsOfTypeAll<PaintTarget>()) t.Splats = 0;
-        }
+        public static void ClearAllPaint() { }
 
         // The game paints a weapon's paint targets when it cuts flesh.
         internal static void Bleed(GameObject weapon, Vector3 point)

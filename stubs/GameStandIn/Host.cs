@@ -1,6 +1,6 @@
 // Stand-in for the host's part of the start: MelonLoader loading the mod and calling its callbacks, the game's frame
 // loop (90 frames a second of game time, one physics step each) and the player's input, given as commands.
-// A plain stand-in: the order is MelonLoader's and Unity's, the commands are STANDIN.md's.
+// A plain stand-in: the order is MelonLoader's and Unity's, the commands are those the README lists under Start.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

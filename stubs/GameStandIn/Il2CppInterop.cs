@@ -81,8 +81,6 @@ namespace Il2CppSystem
 
         public string Name => _type.Name;
 
-        public string FullName => _type.FullName;
-
         // Instance properties (IL2CPP fields) and plain fields, from this type up to, not including,
         // Il2CppSystem.Object; a base type's private members are left out, as in .NET reflection.
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Reflection.FieldInfo> GetFields(Reflection.BindingFlags bindingAttr)
@@ -162,11 +160,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public void Add(T item)
         {
@@ -178,19 +172,9 @@ namespace Il2CppSystem.Collections.Generic
             return _items.Remove(item);
         }
 
-        public bool Contains(T item)
-        {
-            return _items.Contains(item);
-        }
-
         public void Clear()
         {
             _items.Clear();
-        }
-
-        public void RemoveAt(int index)
-        {
-            _items.RemoveAt(index);
         }
 
         public IEnumerator<T> GetEnumerator()
@@ -219,11 +203,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public int Length => _items.Length;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public IEnumerator<T> GetEnumerator()
         {
@@ -247,11 +227,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
             : base(new T[size])
         {
         }
-
-        public static implicit operator Il2CppReferenceArray<T>(T[] arr)
-        {
-            return arr == null ? null : new Il2CppReferenceArray<T>(arr);
-        }
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
@@ -264,11 +239,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStructArray(long size)
             : base(new T[size])
         {
-        }
-
-        public static implicit operator Il2CppStructArray<T>(T[] arr)
-        {
-            return arr == null ? null : new Il2CppStructArray<T>(arr);
         }
     }
 }
@@ -287,13 +257,3 @@ namespace Il2CppInterop.Runtime.Injection
     }
 }
 
-namespace Il2CppInterop.Runtime
-{
-    public static class Il2CppType
-    {
-        public static Il2CppSystem.Type Of<T>()
-        {
-            return Il2CppSystem.Type.Of(typeof(T));
-        }
-    }
-}

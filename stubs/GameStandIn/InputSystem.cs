@@ -24,21 +24,16 @@ namespace UnityEngine.InputSystem
     public class InputControl
     {
         public string name { get; internal set; }
-        public string displayName { get; internal set; }
         public string path { get; internal set; }
-        public InputDevice device { get; internal set; }
     }
 
     public class ButtonControl : InputControl
     {
-        public bool isPressed { get; internal set; }
         public bool wasPressedThisFrame { get; internal set; }
-        public bool wasReleasedThisFrame { get; internal set; }
     }
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
     }
 
     public class InputDevice : InputControl
@@ -47,10 +42,9 @@ namespace UnityEngine.InputSystem
 
         public InputDevice(string name, params string[] buttonNames)
         {
-            this.name = displayName = name;
+            this.name = name;
             path = "/" + name;
-            device = this;
-            foreach (var b in buttonNames) Attach(new ButtonControl { name = b, displayName = b });
+            foreach (var b in buttonNames) Attach(new ButtonControl { name = b });
         }
 
         public IReadOnlyList<InputControl> allControls => _controls;
@@ -58,7 +52,6 @@ namespace UnityEngine.InputSystem
         // Makes the control one of this device's, at /<device name>/<control name>.
         internal T Attach<T>(T control) where T : InputControl
         {
-            control.device = this;
             control.path = path + "/" + control.name;
             _controls.Add(control);
             return control;
@@ -73,7 +66,7 @@ namespace UnityEngine.InputSystem
             : base("Keyboard")
         {
             foreach (Key k in Enum.GetValues(typeof(Key)))
-                if (k != Key.None) _keys[k] = Attach(new KeyControl { name = k.ToString().ToLowerInvariant(), displayName = k.ToString(), keyCode = k });
+                if (k != Key.None) _keys[k] = Attach(new KeyControl { name = k.ToString().ToLowerInvariant() });
         }
 
         public static Keyboard current { get; internal set; }
@@ -84,20 +77,13 @@ namespace UnityEngine.InputSystem
         // For the host: the key is down for the current frame.
         public void Press(Key key)
         {
-            var c = this[key];
-            c.isPressed = c.wasPressedThisFrame = true;
+            this[key].wasPressedThisFrame = true;
         }
 
-        // For the host, at the end of a frame: last frame's releases end, and the keys pressed this frame are released.
+        // For the host, at the end of a frame: the keys pressed this frame are released.
         public void EndFrame()
         {
-            foreach (var c in _keys.Values)
-            {
-                c.wasReleasedThisFrame = false;
-                if (!c.wasPressedThisFrame) continue;
-                c.isPressed = c.wasPressedThisFrame = false;
-                c.wasReleasedThisFrame = true;
-            }
+            foreach (var c in _keys.Values) c.wasPressedThisFrame = false;
         }
     }
 

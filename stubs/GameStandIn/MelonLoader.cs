@@ -18,23 +18,15 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
-            DownloadLink = downloadLink;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     public abstract class MelonBase
     {
         public MelonLogger.Instance LoggerInstance { get; internal set; }
-
-        public MelonInfoAttribute Info { get; internal set; }
 
         public virtual void OnInitializeMelon()
         {
@@ -74,7 +66,6 @@ namespace MelonLoader
             if (info.SystemType == null || !typeof(MelonMod).IsAssignableFrom(info.SystemType) || info.SystemType.IsAbstract)
                 throw new InvalidOperationException($"{asm.GetName().Name}: MelonInfo names {info.SystemType?.FullName ?? "no type"}, which is not a MelonMod");
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             if (Patched.Add(asm)) new HarmonyLib.Harmony("melon." + info.Name).PatchAll(asm);
             return mod;
@@ -185,15 +176,9 @@ namespace MelonLoader
     {
         internal MelonPreferences_Entry(string identifier, T defaultValue, string description)
         {
-            Identifier = identifier;
-            DefaultValue = defaultValue;
-            Description = description;
             Value = defaultValue;
         }
 
-        public string Identifier { get; }
-        public string Description { get; }
-        public T DefaultValue { get; }
         public T Value { get; set; }
     }
 
@@ -223,15 +208,6 @@ namespace MelonLoader
             Step(r);
             if (!r.Done) Routines.Add(r);
             return r;
-        }
-
-        public static void Stop(object token)
-        {
-            if (token is Routine r)
-            {
-                r.Done = true;
-                Routines.Remove(r);
-            }
         }
 
         // For the host: right after the physics step.

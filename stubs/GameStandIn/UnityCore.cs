@@ -329,7 +329,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 1f / 90f;
         public static int frameCount { get; private set; }
@@ -337,10 +336,10 @@ namespace UnityEngine
         // the host's clock: one frame of game time has passed
         public static void Advance(float dt)
         {
-            time += dt; deltaTime = dt; unscaledDeltaTime = dt; frameCount++;
+            time += dt; unscaledDeltaTime = dt; frameCount++;
         }
 
-        public static void Reset() { time = 0f; deltaTime = 0f; unscaledDeltaTime = 0f; frameCount = 0; }
+        public static void Reset() { time = 0f; unscaledDeltaTime = 0f; frameCount = 0; }
     }
 }
 

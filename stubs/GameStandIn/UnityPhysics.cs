@@ -17,7 +17,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
     }
@@ -70,7 +69,7 @@ namespace UnityEngine
             var b = bounds;
             if (b.Contains(ray.origin) || !b.IntersectRay(ray, out float d) || d > maxDistance) return false;
             var p = ray.GetPoint(d);
-            hitInfo = new RaycastHit { point = p, distance = d, collider = this, normal = Physics.FaceNormal(b, p) };
+            hitInfo = new RaycastHit { point = p, distance = d, collider = this };
             return true;
         }
 
@@ -120,7 +119,6 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 centerOfMass { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
 
         // moved by the game this step (a held object follows its hand), so the step leaves it alone
         internal bool Driven;
@@ -249,13 +247,6 @@ namespace UnityEngine
             direction = axis == 0 ? new Vector3(sign, 0f, 0f) : axis == 1 ? new Vector3(0f, sign, 0f) : new Vector3(0f, 0f, sign);
             distance = over[axis];
             return distance > 0f;
-        }
-
-        internal static Vector3 FaceNormal(Bounds b, Vector3 p)
-        {
-            var d = p - b.center; var e = b.extents;
-            float fx = MathF.Abs(d.x) / MathF.Max(e.x, 1e-6f), fy = MathF.Abs(d.y) / MathF.Max(e.y, 1e-6f), fz = MathF.Abs(d.z) / MathF.Max(e.z, 1e-6f);
-            return fx >= fy && fx >= fz ? new Vector3(MathF.Sign(d.x), 0f, 0f) : fy >= fz ? new Vector3(0f, MathF.Sign(d.y), 0f) : new Vector3(0f, 0f, MathF.Sign(d.z));
         }
 
         // One physics step, after the game has driven what it holds.

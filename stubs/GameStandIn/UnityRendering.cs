@@ -258,25 +258,6 @@ namespace UnityEngine
             get => (Material[])_materials.Clone();
             set => _materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
-
-        // World AABB of the mesh's bounds through the transform; a zero-size box at the position without a mesh.
-        public Bounds bounds
-        {
-            get
-            {
-                var mf = GetComponent<MeshFilter>();
-                var mesh = mf != null ? mf.sharedMesh : null;
-                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                Bounds b = mesh.bounds; Vector3 lo = b.min, hi = b.max;
-                Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), max = -min;
-                for (int i = 0; i < 8; i++)
-                {
-                    var p = transform.TransformPoint(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z));
-                    min = Vector3.Min(min, p); max = Vector3.Max(max, p);
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
-            }
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -290,17 +271,15 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        private Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
+        private Vector3[] _vertices = new Vector3[0];
         private Vector2[] _uv = new Vector2[0], _uv2 = new Vector2[0];
         private int[] _triangles = new int[0];
 
         // Arrays are copied in and out, as Unity does.
         public Vector3[] vertices { get => Copy(_vertices); set => _vertices = Copy(value); }
-        public Vector3[] normals => Copy(_normals);
         public Vector2[] uv { get => Copy(_uv); set => _uv = Copy(value); }
         public Vector2[] uv2 { get => Copy(_uv2); set => _uv2 = Copy(value); }
         public int vertexCount => _vertices.Length;
-        public Bounds bounds { get; private set; }
 
         public int[] triangles
         {
@@ -310,31 +289,10 @@ namespace UnityEngine
 
         private static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
 
-        // Area-weighted vertex normals: each triangle adds Cross(b - a, c - a) (Unity's clockwise front face) to its
-        // corners; vertices split at a seam or crease get their own normals.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            for (int i = 0; i + 2 < _triangles.Length; i += 3)
-            {
-                int a = _triangles[i], b = _triangles[i + 1], c = _triangles[i + 2];
-                var face = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
-                n[a] += face; n[b] += face; n[c] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
-
-        // No-op: nothing here is shaded, so no tangents are kept.
+        // No-ops: nothing here is shaded or reads the mesh's bounds, so no normals, tangents or bounds are kept.
+        public void RecalculateNormals() { }
         public void RecalculateTangents() { }
-
-        public void RecalculateBounds()
-        {
-            if (_vertices.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
-            Vector3 min = _vertices[0], max = _vertices[0];
-            foreach (var v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
-            bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
+        public void RecalculateBounds() { }
     }
 
     public struct LayerMask
