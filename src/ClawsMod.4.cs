@@ -285,7 +285,7 @@ namespace WolverineClaws
             var paused = new List<UnityEngine.Behaviour>();
             // Behaviours whose type name holds "Pose" or "Track" are turned off so that tracking
             // does not overwrite the scripted controller pose. They are turned back on at the end,
-            // but an early yield break leaves them off.
+            // and before each early yield break.
             foreach (var c in ctrl.GetComponents<UnityEngine.Behaviour>())
             {
                 string tn = c.GetIl2CppType().Name;
@@ -310,11 +310,11 @@ namespace WolverineClaws
             for (int i = 0; i < 2; i++)
             {
                 // 2) turn the controller so the claws aim straight ahead
-                if (!MeasureKnuckles(s, out ka)) yield break;
+                if (!MeasureKnuckles(s, out ka)) { foreach (var c in paused) if (c != null) c.enabled = true; yield break; }
                 ctrl.rotation = Quaternion.FromToRotation(ka.Dir, fwd) * ctrl.rotation;
                 for (int t = 0; t < 30; t++) yield return new WaitForFixedUpdate();
             }
-            if (!MeasureKnuckles(s, out ka)) yield break;
+            if (!MeasureKnuckles(s, out ka)) { foreach (var c in paused) if (c != null) c.enabled = true; yield break; }
             var dir = ka.Dir;
             Vector3 tipw = b1.TransformPoint(ClawVisuals.TipLocal(L));
             {
@@ -346,7 +346,7 @@ namespace WolverineClaws
                     r.isKinematic = true;
                 }
             for (int i = 0; i < 20; i++) yield return new WaitForFixedUpdate();
-            if (!MeasureKnuckles(s, out ka)) yield break;
+            if (!MeasureKnuckles(s, out ka)) { foreach (var c in paused) if (c != null) c.enabled = true; yield break; }
             // chest face planes (front = nearest ray hit along +dir, back = farthest along -dir)
             Vector3 o = col.bounds.center;
             // Rays start 1 m outside the centre on both sides and reach 2 m, so a chest under 1 m

@@ -75,7 +75,7 @@ public partial class ClawsMod : MelonMod
                 if (p.name.ToLower() == "middlechest") { part = p; break; }
             body = sh.transform.parent.parent; break;
         }
-        if (part == null) { LoggerInstance.Msg("REF no dummy"); yield break; }
+        if (part == null) { foreach (var b in paused) if (b != null) b.enabled = true; LoggerInstance.Msg("REF no dummy"); yield break; }
         // The whole dummy, not just the grabbed part: a real swing hits the arm too.
         foreach (var r in body.GetComponentsInChildren<UnityEngine.Rigidbody>()) { r.velocity = Vector3.zero; r.angularVelocity = Vector3.zero; r.isKinematic = true; }
         var col = part.GetComponentInChildren<UnityEngine.Collider>();
@@ -176,10 +176,10 @@ public partial class ClawsMod : MelonMod
         for (int i = 0; i < 30; i++) yield return new WaitForFixedUpdate();
         // Three passes because each rotation moves the knuckle measure and the slash points; first
         // aim the claw direction forward, then roll about forward until the edge lies along the
-        // swipe. A failed measure ends the test with the controller behaviours still paused.
+        // swipe. A failed measure ends the test, with the controller behaviours switched back on.
         for (int it = 0; it < 3; it++)
         {
-            if (!MeasureKnuckles(s, out var ca, false)) yield break;
+            if (!MeasureKnuckles(s, out var ca, false)) { foreach (var bb in paused) if (bb != null) bb.enabled = true; yield break; }
             ctrl.rotation = UnityEngine.Quaternion.FromToRotation(ca.Dir, fwd) * ctrl.rotation;
             var bladeE = Vector3.ProjectOnPlane(slF.position - slB.position, fwd);
             var swipeE = Vector3.ProjectOnPlane(swipe, fwd);
@@ -211,7 +211,7 @@ public partial class ClawsMod : MelonMod
             ctrl.position += col.bounds.center - swipe * gap - b1.TransformPoint(ClawVisuals.MidLocal(0.65f, L));
             for (int i = 0; i < 8; i++) yield return new WaitForFixedUpdate();
         }
-        if (col == null) { LoggerInstance.Msg("SWIPE target gone before the swipe"); yield break; }
+        if (col == null) { foreach (var bb in paused) if (bb != null) bb.enabled = true; LoggerInstance.Msg("SWIPE target gone before the swipe"); yield break; }
         mid = col.bounds.center - swipe * gap;
         int jointsBefore = body.GetComponentsInChildren<UnityEngine.Joint>().Length, partsBefore = body.GetComponentsInChildren<Il2Cpp.SliceableBodyPart>().Length;
 

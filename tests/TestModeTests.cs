@@ -56,6 +56,17 @@ public class TestModeTests
         Assert.True(game.After("REF RESULT 'Sabre' at 1 m/s: deepest tip ") > 0f);
         Assert.True(game.After("slashes=") > 0);
         Assert.Contains("DRIVE test done", game.Log);
+        // with no dummy to drive at, the test ends and gives the controller its tracking back
+        System.Environment.SetEnvironmentVariable("WC_DRIVETEST", "3");
+        try
+        {
+            var alone = Game.AutoTest(0.5f);
+            Game.Find("HatterDummy").SetActive(false);
+            alone.Then("wait 5");
+            Assert.Contains("REF no dummy", alone.Log);
+            Assert.True(GameStandIn.StandInGame.Tracker(false).enabled);
+        }
+        finally { System.Environment.SetEnvironmentVariable("WC_DRIVETEST", null); }
     }
 
     [Fact]
