@@ -26,8 +26,9 @@ public partial class ClawsMod : MelonMod
         // the hand is free.
         for (int i = 0; i < 10; i++) yield return new WaitForFixedUpdate();   // let Update's retarget run so it does not put the claws back
         Il2Cpp.MeleeWeaponWrapper weapon = null;
+        // The shortest name holding wname wins, so "Sabre" never drives Sabre_Sharp.
         foreach (var mw in Object.FindObjectsByType<Il2Cpp.MeleeWeaponWrapper>(FindObjectsSortMode.None))
-            if (mw != null && mw.name.Contains(wname)) { weapon = mw; break; }
+            if (mw != null && mw.name.Contains(wname) && (weapon == null || mw.name.Length < weapon.name.Length)) weapon = mw;
         if (weapon == null) { LoggerInstance.Msg("REF no weapon '" + wname + "'"); yield break; }
         var wHvr = weapon.GetComponent<HVRGrabbable>();
         bool ok = false;
@@ -260,7 +261,7 @@ public partial class ClawsMod : MelonMod
     {
         var all = Object.FindObjectsByType<Il2Cpp.SliceableBodyPart>(FindObjectsSortMode.None);
         Il2Cpp.SliceableBodyPart target = null;
-        string want = System.Environment.GetEnvironmentVariable("WC_SLASHPART") ?? "neck";
+        string want = (System.Environment.GetEnvironmentVariable("WC_SLASHPART") ?? "neck").ToLower();
         foreach (var p in all)
             if (p.name.ToLower().Contains(want)) { target = p; break; }
         if (target == null)
