@@ -14,7 +14,7 @@ public partial class ClawsMod : MelonMod
 {
     // Drive test: moves a ragdoll's body part in front of the knuckles, then pushes the
     // tracked controller through it (stab, slash or both) and reports what the game cut.
-    private sealed partial class ag : IEnumerator<object>, IEnumerator, IDisposable
+    private sealed partial class DriveTestRun : IEnumerator<object>, IEnumerator, IDisposable
     {
         /// <summary>
         /// Inner step sequence, created on the first MoveNext only; later calls advance it and copy
@@ -26,28 +26,27 @@ public partial class ClawsMod : MelonMod
             if (_steps == null) {
                 // A state other than zero means the sequence has already started or ended, so a
                 // second start yields nothing.
-                if (dz != 0) return false;
-                dz = -1;
+                if (_state != 0) return false;
+                _state = -1;
                 _steps = Steps();
             }
             if (!_steps.MoveNext()) return false;
-            ea = _steps.Current;
+            _current = _steps.Current;
             return true;
         }
 
         IEnumerator<object> Steps() {
-            ClawsMod mod = eb;
-            ec.ci = eb;
+            _drive.mod = mod;
             mod.ListBodies();
-            ed = $"stabfix={!mod._oldStab} sharp={(ClawSharpness.Disabled ? "old" : "new")} lock={!mod._noLock}";
+            _tag = $"stabfix={!mod._oldStab} sharp={(ClawSharpness.Disabled ? "old" : "new")} lock={!mod._noLock}";
             // A second measurement happens after the body move and the wait, because the hand may
             // have moved while physics settled.
-            if (!mod.MeasureKnuckles(s, out ee, false)) {
+            if (!mod.MeasureKnuckles(s, out _anchor, false)) {
                 mod.LoggerInstance.Msg("DRIVE no hand");
                 yield break;
             }
             SliceableBodyPart target = null;
-            ef = null;
+            _body = null;
             // Part names are compared in lower case, so the variable must be given in lower case
             // to match.
             string partName = Environment.GetEnvironmentVariable("WC_DRIVEPART") ?? "middlechest";
@@ -63,7 +62,7 @@ public partial class ClawsMod : MelonMod
                     Transform ht = health.transform;
                     // The body root is taken two levels above the health component when both
                     // parents exist, otherwise the health transform itself.
-                    ef = ht.parent != null && ht.parent.parent != null ? ht.parent.parent : ht;
+                    _body = ht.parent != null && ht.parent.parent != null ? ht.parent.parent : ht;
                     break;
                 }
             }
@@ -71,103 +70,103 @@ public partial class ClawsMod : MelonMod
                 mod.LoggerInstance.Msg("DRIVE no target");
                 yield break;
             }
-            ec.col = target.GetComponentInChildren<Collider>();
-            eg = 0;
-            eh = 0;
+            _drive.col = target.GetComponentInChildren<Collider>();
+            _kinematic = 0;
+            _rigidbodies = 0;
             // Rigidbody, kinematic and joint counts are logged with the result, so a cut that left
             // the body pinned or whole can be told apart from a missed hit.
-            foreach (Rigidbody rb in ef.GetComponentsInChildren<Rigidbody>()) {
-                eh++;
-                if (rb.isKinematic) eg++;
+            foreach (Rigidbody rb in _body.GetComponentsInChildren<Rigidbody>()) {
+                _rigidbodies++;
+                if (rb.isKinematic) _kinematic++;
             }
-            ei = ef.GetComponentsInChildren<UnityEngine.Joint>().Length;
-            ec.dir = ee.Dir;
-            ej = Environment.GetEnvironmentVariable("WC_DRIVEMODE") ?? "both";
-            Vector3 bodyPos = ef.position;
+            _joints = _body.GetComponentsInChildren<UnityEngine.Joint>().Length;
+            _drive.dir = _anchor.Dir;
+            _mode = Environment.GetEnvironmentVariable("WC_DRIVEMODE") ?? "both";
+            Vector3 bodyPos = _body.position;
             // A slash places the target 0.2 m ahead of the knuckle centre and any other mode 0.4 m
             // ahead, measured along the claw direction.
-            Vector3 aim = ee.Centre + ec.dir * (ej == "slash" ? 0.2f : 0.4f);
+            Vector3 aim = _anchor.Centre + _drive.dir * (_mode == "slash" ? 0.2f : 0.4f);
             // The whole body is shifted by the offset between the aim point and the collider's
             // bounds centre, so the chosen part lands on the aim point.
-            ef.position = bodyPos + (aim - ec.col.bounds.center);
+            _body.position = bodyPos + (aim - _drive.col.bounds.center);
             // Colliders are synced straight away so the later raycast sees the moved body rather
             // than its old pose.
             Physics.SyncTransforms();
-            ek = Time.time + 0.3f;
-            while (Time.time < ek) yield return null;
+            _waitUntil = Time.time + 0.3f;
+            while (Time.time < _waitUntil) yield return null;
 
-            if (!mod.MeasureKnuckles(s, out ee, false)) yield break;
-            ec.dir = ee.Dir;
+            if (!mod.MeasureKnuckles(s, out _anchor, false)) yield break;
+            _drive.dir = _anchor.Dir;
             // The ray starts 0.2 m behind the knuckles, so a surface just at or behind them is
             // still found. The ray reaches 2 m.
-            ec.hasEntry = ec.col.Raycast(new Ray(ee.Centre - ec.dir * 0.2f, ec.dir), out RaycastHit hit, 2f);
+            _drive.hasEntry = _drive.col.Raycast(new Ray(_anchor.Centre - _drive.dir * 0.2f, _drive.dir), out RaycastHit hit, 2f);
             // The entry is kept as a distance along the claw direction. For example, a hit 0.35 m
             // further along that direction than the knuckle centre logs as "35 cm".
-            ec.entryT = ec.hasEntry ? Vector3.Dot(hit.point, ec.dir) : float.NaN;
-            string surface = ec.hasEntry
-                ? ((ec.entryT - Vector3.Dot(ee.Centre, ec.dir)) * 100f).ToString("F0") + " cm"
+            _drive.entryT = _drive.hasEntry ? Vector3.Dot(hit.point, _drive.dir) : float.NaN;
+            string surface = _drive.hasEntry
+                ? ((_drive.entryT - Vector3.Dot(_anchor.Centre, _drive.dir)) * 100f).ToString("F0") + " cm"
                 : "?";
-            mod.LoggerInstance.Msg($"DRIVE body '{ef.name}' rbs={eh} kinematic={eg} joints={ei}; chest surface {surface} in front of the knuckles; {ed}");
+            mod.LoggerInstance.Msg($"DRIVE body '{_body.name}' rbs={_rigidbodies} kinematic={_kinematic} joints={_joints}; chest surface {surface} in front of the knuckles; {_tag}");
 
-            el = s.Hand.TrackedController;
-            em = new List<Behaviour>();
-            foreach (Behaviour w in el.GetComponents<Behaviour>()) {
+            _controller = s.Hand.TrackedController;
+            _paused = new List<Behaviour>();
+            foreach (Behaviour w in _controller.GetComponents<Behaviour>()) {
                 string typeName = w.GetIl2CppType().Name;
                 // Drivers are chosen by Il2Cpp type name. Any enabled behaviour whose type name
                 // holds "Pose" or "Track" is switched off so it cannot overwrite the position set
                 // here, and is recorded for re-enabling.
                 if (w.enabled && (typeName.Contains("Pose") || typeName.Contains("Track"))) {
                     w.enabled = false;
-                    em.Add(w);
+                    _paused.Add(w);
                 }
             }
-            en = el.position;
-            eo = el.rotation;
-            ec.b1 = obj.transform.Find("Colliders/Blade1");
-            ep = obj.GetComponent<SharpWeaponManager>();
-            ec.L = mod._clawLength.Value;
-            eq = 0f;
+            _startPos = _controller.position;
+            _startRot = _controller.rotation;
+            _drive.b1 = obj.transform.Find("Colliders/Blade1");
+            _sharp = obj.GetComponent<SharpWeaponManager>();
+            _drive.L = mod._clawLength.Value;
+            _phaseStart = 0f;
 
             // The stab runs in "stab" and "both" modes. Only "slash" skips it.
-            if (ej != "slash") {
+            if (_mode != "slash") {
                 ClawSharpness.ResetCounters();
-                eu = -999f;
-                ev = 0;
-                eq = Time.time;
-                while (Time.time - eq < 0.85f) {
+                _deepestTip = -999f;
+                _maxJoints = 0;
+                _phaseStart = Time.time;
+                while (Time.time - _phaseStart < 0.85f) {
                     // The push ramps from 0 to 0.5 m over 0.25 s, then holds for the rest of the
                     // 0.85 s window so the game can register the cut.
-                    float push = Mathf.Clamp01((Time.time - eq) / 0.25f);
-                    el.position = en + ec.dir * (0.5f * push);
-                    el.rotation = eo;
+                    float push = Mathf.Clamp01((Time.time - _phaseStart) / 0.25f);
+                    _controller.position = _startPos + _drive.dir * (0.5f * push);
+                    _controller.rotation = _startRot;
                     // The deepest tip is tracked from -999 cm, so the log shows -999 if no frame
                     // reported a depth.
-                    eu = Mathf.Max(eu, mod.bd(ref ec));
-                    if (ep != null && ep.slashInfos is not null) {
-                        ev = Math.Max(ev, ep.slashInfos.Count);
+                    _deepestTip = Mathf.Max(_deepestTip, mod.TipDepth(ref _drive));
+                    if (_sharp != null && _sharp.slashInfos is not null) {
+                        _maxJoints = Math.Max(_maxJoints, _sharp.slashInfos.Count);
                     }
                     yield return null;
                 }
-                mod.LoggerInstance.Msg($"DRIVE STAB: deepest tip {eu:F1} cm past the chest surface, active cut joints max={ev}, game cut events slashes={ClawSharpness.Slashes} slices={ClawSharpness.Slices}, lock skipped {s.SkippedInCut} corrections in the cut; {ed}");
+                mod.LoggerInstance.Msg($"DRIVE STAB: deepest tip {_deepestTip:F1} cm past the chest surface, active cut joints max={_maxJoints}, game cut events slashes={ClawSharpness.Slashes} slices={ClawSharpness.Slices}, lock skipped {s.SkippedInCut} corrections in the cut; {_tag}");
                 mod._shotW = 1280;
                 mod._shotH = 960;
-                mod.Shot(ee.Centre + ec.dir * 0.3f + ee.Axis * 0.6f + Vector3.up * 0.2f, ee.Centre + ec.dir * 0.35f,
+                mod.Shot(_anchor.Centre + _drive.dir * 0.3f + _anchor.Axis * 0.6f + Vector3.up * 0.2f, _anchor.Centre + _drive.dir * 0.35f,
                     ClawsMod.ShotDir + "\\drive_stab_" + (mod._oldStab ? "old" : "new") + ".png", Vector3.up, 50f);
-                eq = Time.time;
-                while (Time.time - eq < 0.4f) {
+                _phaseStart = Time.time;
+                while (Time.time - _phaseStart < 0.4f) {
                     // The pull-back runs from 0.5 m to 0 over 0.3 s, always offset 0.1 m behind
                     // the start, so the blades leave the body.
-                    el.position = en + ec.dir * (0.5f * (1f - Mathf.Clamp01((Time.time - eq) / 0.3f))) - ec.dir * 0.1f;
+                    _controller.position = _startPos + _drive.dir * (0.5f * (1f - Mathf.Clamp01((Time.time - _phaseStart) / 0.3f))) - _drive.dir * 0.1f;
                     yield return null;
                 }
             }
 
             // Stab-only mode restores the controller and drivers here, because the slash section
             // below would otherwise do it.
-            if (ej == "stab") {
-                el.position = en;
-                el.rotation = eo;
-                foreach (Behaviour paused in em) {
+            if (_mode == "stab") {
+                _controller.position = _startPos;
+                _controller.rotation = _startRot;
+                foreach (Behaviour paused in _paused) {
                     if (paused != null) paused.enabled = true;
                 }
                 mod.LoggerInstance.Msg("DRIVE test done");
@@ -177,45 +176,45 @@ public partial class ClawsMod : MelonMod
             // Counters are reset again so the slash log counts only slash events and not those
             // left from the stab.
             ClawSharpness.ResetCounters();
-            er = -ee.Dorsal;
+            _slashDir = -_anchor.Dorsal;
             // The slash starts 0.35 m to the palm side. In "both" mode it also starts 0.25 m
             // forward, so it cuts where the stab went in.
-            es = en + (ej == "slash" ? Vector3.zero : ec.dir * 0.25f) - er * 0.35f;
-            eq = Time.time;
-            while (Time.time - eq < 0.25f) {
-                el.position = Vector3.Lerp(en, es, (Time.time - eq) / 0.25f);
+            _slashStart = _startPos + (_mode == "slash" ? Vector3.zero : _drive.dir * 0.25f) - _slashDir * 0.35f;
+            _phaseStart = Time.time;
+            while (Time.time - _phaseStart < 0.25f) {
+                _controller.position = Vector3.Lerp(_startPos, _slashStart, (Time.time - _phaseStart) / 0.25f);
                 yield return null;
             }
-            ec.side = Vector3.Cross(ec.dir, Vector3.up).normalized;
-            mod.be("slash0_before", ref ec);
-            eq = Time.time;
-            et = false;
-            while (Time.time - eq < 0.6f) {
+            _drive.side = Vector3.Cross(_drive.dir, Vector3.up).normalized;
+            mod.SlashSnapshot("slash0_before", ref _drive);
+            _phaseStart = Time.time;
+            _midShot = false;
+            while (Time.time - _phaseStart < 0.6f) {
                 // The 0.7 m sweep completes in 0.22 s and the rest of the 0.6 s window lets the
                 // cut resolve. The mid capture fires once, at half sweep.
-                float sweep = Mathf.Clamp01((Time.time - eq) / 0.22f);
-                el.position = es + er * (0.7f * sweep);
-                if (!et && sweep >= 0.5f) {
-                    et = true;
-                    mod.be("slash1_mid", ref ec);
+                float sweep = Mathf.Clamp01((Time.time - _phaseStart) / 0.22f);
+                _controller.position = _slashStart + _slashDir * (0.7f * sweep);
+                if (!_midShot && sweep >= 0.5f) {
+                    _midShot = true;
+                    mod.SlashSnapshot("slash1_mid", ref _drive);
                 }
                 yield return null;
             }
-            mod.be("slash2_after", ref ec);
+            mod.SlashSnapshot("slash2_after", ref _drive);
             // -1 in the log means no body root was found.
-            int jointsAfter = ef != null ? ef.GetComponentsInChildren<UnityEngine.Joint>().Length : -1;
-            mod.LoggerInstance.Msg($"DRIVE SLASH: game cut events slashes={ClawSharpness.Slashes} slices={ClawSharpness.Slices}, body joints {ei} -> {jointsAfter}, parts softened {ClawSharpness.SoftenedCount}; {ed}");
-            mod.Shot(ee.Centre + ec.dir * 0.3f + ee.Axis * 0.6f + Vector3.up * 0.2f, ee.Centre + ec.dir * 0.35f,
+            int jointsAfter = _body != null ? _body.GetComponentsInChildren<UnityEngine.Joint>().Length : -1;
+            mod.LoggerInstance.Msg($"DRIVE SLASH: game cut events slashes={ClawSharpness.Slashes} slices={ClawSharpness.Slices}, body joints {_joints} -> {jointsAfter}, parts softened {ClawSharpness.SoftenedCount}; {_tag}");
+            mod.Shot(_anchor.Centre + _drive.dir * 0.3f + _anchor.Axis * 0.6f + Vector3.up * 0.2f, _anchor.Centre + _drive.dir * 0.35f,
                 ClawsMod.ShotDir + "\\drive_slash_" + (mod._oldStab ? "old" : "new") + ".png", Vector3.up, 50f);
-            el.position = en;
-            el.rotation = eo;
-            foreach (Behaviour paused in em) {
+            _controller.position = _startPos;
+            _controller.rotation = _startRot;
+            foreach (Behaviour paused in _paused) {
                 if (paused != null) paused.enabled = true;
             }
             mod.LoggerInstance.Msg("DRIVE test done");
         }
 
-        object IEnumerator<object>.Current => ea;
+        object IEnumerator<object>.Current => _current;
 
         /// <summary>
         /// Steps are one-shot, so the sequence cannot be reset.
@@ -224,59 +223,59 @@ public partial class ClawsMod : MelonMod
             throw new NotSupportedException();
         }
 
-        object IEnumerator.Current => ea;
+        object IEnumerator.Current => _current;
     }
 
-    private sealed partial class ag
+    private sealed partial class DriveTestRun
     {
-        int dz;
-        object ea;
-        public ClawsMod eb;
-        ad ec;
-        string ed;
-        ClawAnchor ee;
-        Transform ef;
-        int eg;
-        int eh;
-        int ei;
-        string ej;
-        float ek;
-        Transform el;
-        List<Behaviour> em;
-        Vector3 en;
-        Quaternion eo;
-        SharpWeaponManager ep;
-        float eq;
-        Vector3 er;
-        Vector3 es;
-        bool et;
-        float eu;
-        int ev;
+        int _state;
+        object _current;
+        public ClawsMod mod;
+        DriveGeometry _drive;
+        string _tag;
+        ClawAnchor _anchor;
+        Transform _body;
+        int _kinematic;
+        int _rigidbodies;
+        int _joints;
+        string _mode;
+        float _waitUntil;
+        Transform _controller;
+        List<Behaviour> _paused;
+        Vector3 _startPos;
+        Quaternion _startRot;
+        SharpWeaponManager _sharp;
+        float _phaseStart;
+        Vector3 _slashDir;
+        Vector3 _slashStart;
+        bool _midShot;
+        float _deepestTip;
+        int _maxJoints;
         public Side s;
         public GameObject obj;
 
-        public ag(int state) {
-            dz = state;
+        public DriveTestRun(int state) {
+            _state = state;
         }
 
         void IDisposable.Dispose() {
         }
     }
 
-    private IEnumerator DriveTest(Side s, GameObject obj) => new ag(0) { eb = this, s = s, obj = obj };
+    private IEnumerator DriveTest(Side s, GameObject obj) => new DriveTestRun(0) { mod = this, s = s, obj = obj };
 
-    private IEnumerator SwingTest(Side s, GameObject obj) => new ar(0) { hy = this, s = s, obj = obj };
+    private IEnumerator SwingTest(Side s, GameObject obj) => new SwingTestRun(0) { mod = this, s = s, obj = obj };
 
-    private IEnumerator IconShots(Side s, GameObject obj) => new aj(0) { fm = this, s = s, obj = obj };
+    private IEnumerator IconShots(Side s, GameObject obj) => new IconShotsRun(0) { mod = this, s = s, obj = obj };
 
     // How far the middle blade's tip is past the chest surface along the drive, in cm; -999 with no surface.
-    private float bd(ref ad d) {
+    private float TipDepth(ref DriveGeometry d) {
         if (!d.hasEntry || d.b1 == null) return -999f;
         return (Vector3.Dot(d.b1.TransformPoint(ClawVisuals.TipLocal(d.L)), d.dir) - d.entryT) * 100f;
     }
 
     // A slash snapshot: where the middle blade's tip is against the target, and a shot of it from the side.
-    private void be(string tag, ref ad d) {
+    private void SlashSnapshot(string tag, ref DriveGeometry d) {
         if (d.b1 == null || d.col == null) return;
         Vector3 tip = d.b1.TransformPoint(ClawVisuals.TipLocal(d.L));
         Bounds b = d.col.bounds;
@@ -285,7 +284,7 @@ public partial class ClawsMod : MelonMod
     }
 
     // A swing sample: how far blade 1 sits from its knuckle base and direction, as SampleRendered measures.
-    private void bf(string label, float t, ref q w) {
+    private void SwingSample(string label, float t, ref SwingDrift w) {
         if (w.obj == null || !MeasureKnuckles(w.s, out ClawAnchor a, false)) return;
         Transform b = w.obj.transform.Find("Colliders/Blade1");
         if (b == null) return;
@@ -297,7 +296,7 @@ public partial class ClawsMod : MelonMod
     }
 
     // The icon shots: only the mask's layers are drawn, and what is on them but not the claws or hand is hidden.
-    private void bg(string suffix, ref aa v) {
+    private void ShootIconViews(string suffix, ref IconView v) {
         var hidden = new List<Renderer>();
         foreach (Renderer r in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)) {
             if (r.enabled && (v.mask & 1 << r.gameObject.layer) != 0 && !v.mine.Contains(r.Pointer)) {
@@ -317,19 +316,19 @@ public partial class ClawsMod : MelonMod
 
     // Icon test: frames the claws and hand from six hero angles, then paints blood on the
     // blades and shoots the same angles again.
-    private sealed class aj : IEnumerator<object>, IEnumerator, IDisposable
+    private sealed class IconShotsRun : IEnumerator<object>, IEnumerator, IDisposable
     {
         int _state;
         object _current;
-        public ClawsMod fm;
+        public ClawsMod mod;
         public Side s;
         public GameObject obj;
-        aa _view;
+        IconView _view;
         int _frame;
         float _bloodUntil;
         IEnumerator<object> _steps;
 
-        public aj(int state) {
+        public IconShotsRun(int state) {
             _state = state;
         }
 
@@ -348,8 +347,7 @@ public partial class ClawsMod : MelonMod
         }
 
         IEnumerator<object> Steps() {
-            ClawsMod mod = fm;
-            _view.cg = fm;
+            _view.mod = mod;
             // Sixty physics steps pass before measuring, so the claws have settled on the hand.
             for (_frame = 0; _frame < 60; _frame++) yield return new WaitForFixedUpdate();
 
@@ -406,7 +404,7 @@ public partial class ClawsMod : MelonMod
             };
             mod._shotW = 1024;
             mod._shotH = 1024;
-            mod.bg("", ref _view);
+            mod.ShootIconViews("", ref _view);
 
             WoundPainter painter = obj.GetComponent<WoundPainter>();
             Brush brush = painter != null ? painter.brush : null;
@@ -440,7 +438,7 @@ public partial class ClawsMod : MelonMod
             // Paint gets 0.8 s to appear before the blood shots are taken.
             _bloodUntil = Time.time + 0.8f;
             while (Time.time < _bloodUntil) yield return null;
-            mod.bg("_blood", ref _view);
+            mod.ShootIconViews("_blood", ref _view);
             mod.LoggerInstance.Msg("ICON test done");
         }
 
@@ -455,14 +453,14 @@ public partial class ClawsMod : MelonMod
 
     // Swing test: drives the tracked controller through a fast figure for five seconds and
     // reports how far the claws drifted from the hand.
-    private sealed class ar : IEnumerator<object>, IEnumerator, IDisposable
+    private sealed class SwingTestRun : IEnumerator<object>, IEnumerator, IDisposable
     {
         int _state;
         object _current;
         public GameObject obj;
-        public ClawsMod hy;
+        public ClawsMod mod;
         public Side s;
-        q _swing;
+        SwingDrift _swing;
         Transform _controller;
         List<Behaviour> _paused;
         Vector3 _startPos;
@@ -472,7 +470,7 @@ public partial class ClawsMod : MelonMod
         float _settleUntil;
         IEnumerator<object> _steps;
 
-        public ar(int state) {
+        public SwingTestRun(int state) {
             _state = state;
         }
 
@@ -491,9 +489,8 @@ public partial class ClawsMod : MelonMod
         }
 
         IEnumerator<object> Steps() {
-            ClawsMod mod = hy;
             _swing.obj = obj;
-            _swing.cf = hy;
+            _swing.mod = mod;
             _swing.s = s;
             _controller = _swing.s.Hand.TrackedController;
             if (_controller == null) {
@@ -523,14 +520,13 @@ public partial class ClawsMod : MelonMod
                 // The swing stops early if the claws were destroyed or replaced on this side.
                 if (_swing.obj == null || _swing.s.Claws != _swing.obj) break;
                 float t = Time.time - _start;
-                float tau = 6.2831855f;
                 // Circle in x/y at 0.8 Hz (0.3 m by 0.2 m) with a 0.5 Hz depth swing of 0.25 m,
                 // plus rotations up to 70, 50 and 90 degrees.
-                _controller.position = _startPos + new Vector3(Mathf.Sin(tau * 0.8f * t) * 0.3f, Mathf.Cos(tau * 0.8f * t) * 0.2f, Mathf.Sin(tau * 0.5f * t) * 0.25f);
-                _controller.rotation = _startRot * Quaternion.Euler(Mathf.Sin(tau * 0.6f * t) * 70f, Mathf.Sin(tau * 0.9f * t) * 50f, Mathf.Sin(tau * 0.7f * t) * 90f);
+                _controller.position = _startPos + new Vector3(Mathf.Sin(MathF.Tau * 0.8f * t) * 0.3f, Mathf.Cos(MathF.Tau * 0.8f * t) * 0.2f, Mathf.Sin(MathF.Tau * 0.5f * t) * 0.25f);
+                _controller.rotation = _startRot * Quaternion.Euler(Mathf.Sin(MathF.Tau * 0.6f * t) * 70f, Mathf.Sin(MathF.Tau * 0.9f * t) * 50f, Mathf.Sin(MathF.Tau * 0.7f * t) * 90f);
                 // Drift is sampled every 0.5 s while moving, so about ten samples are taken.
                 if (t >= _nextSample) {
-                    mod.bf("moving", t, ref _swing);
+                    mod.SwingSample("moving", t, ref _swing);
                     _nextSample += 0.5f;
                 }
                 yield return null;
@@ -543,7 +539,7 @@ public partial class ClawsMod : MelonMod
                 _controller.rotation = _startRot;
                 yield return null;
             }
-            mod.bf("settled", Time.time - _start, ref _swing);
+            mod.SwingSample("settled", Time.time - _start, ref _swing);
             mod._swingActive = false;
             mod.LoggerInstance.Msg($"SWING worst drift {_swing.worstD:F1} cm, worst angle {_swing.worstA:F1} deg (before the frame's correction, lock={!mod._noLock})");
             // The frame rate is rendered frames divided by the whole time, including settling.
@@ -569,26 +565,26 @@ public partial class ClawsMod : MelonMod
         object IEnumerator.Current => _current;
     }
 
-    private struct q
+    private struct SwingDrift
     {
         public GameObject obj;
-        public ClawsMod cf;
+        public ClawsMod mod;
         public Side s;
         public float worstD;
         public float worstA;
     }
 
-    private struct aa
+    private struct IconView
     {
         public int mask;
         public HashSet<nint> mine;
         public (string, Vector3, float, float, float)[] views;
         public Vector3 up;
-        public ClawsMod cg;
+        public ClawsMod mod;
         public Vector3 centre;
     }
 
-    private struct ad
+    private struct DriveGeometry
     {
         public bool hasEntry;
         public Transform b1;
@@ -596,7 +592,7 @@ public partial class ClawsMod : MelonMod
         public Vector3 dir;
         public float entryT;
         public Collider col;
-        public ClawsMod ci;
+        public ClawsMod mod;
         public Vector3 side;
     }
 
