@@ -276,7 +276,7 @@ namespace WolverineClaws
                     else if (fw < UGrind)
                     {
                         float g = 1f - (fw - UMicro) / (UGrind - UMicro);
-                        cutEdge = Lerp(UFlatEnd, 0.95f, g * g) - (colFine[x] - 0.5f) * 0.02f;
+                        cutEdge = Lerp(0.86f, 0.95f, g * g) - (colFine[x] - 0.5f) * 0.02f;
                         cutBack = 0.93f + g * 0.05f;
                     }
                     else if (fw < UFlatEnd)

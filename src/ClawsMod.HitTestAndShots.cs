@@ -56,18 +56,17 @@ public partial class ClawsMod : MelonMod
 
         // throw: blade 1 aimed at the target from 0.7 m off, moving straight at it
         var blade = obj.transform.Find("Colliders/Blade1");
-        var brb = obj.GetComponent<Rigidbody>();
-        // Start is 0.7 m from the target along a fixed diagonal, lifted by RootSink so that after
+        // Start is 0.7 m from the target along a fixed diagonal, lifted 5 cm so that after
         // the shift below the blade axis still runs through the target.
-        Vector3 start = tp + Vector3.up * RootSink + Vector3.Normalize(new Vector3(1f, 0.2f, 0.3f)) * 0.7f;
+        Vector3 start = tp + Vector3.up * 0.05f + Vector3.Normalize(new Vector3(1f, 0.2f, 0.3f)) * 0.7f;
         Vector3 dir = (tp - start).normalized;
         obj.transform.position = start;
         obj.transform.rotation = Quaternion.FromToRotation(blade.up, dir) * obj.transform.rotation;
         // The rotation turns the claw about its root, so this shift moves it back until the point
-        // RootSink along blade 1 sits exactly on start.
-        obj.transform.position += start - (blade.position + blade.up * RootSink);
-        brb.velocity = dir * 9f;
-        brb.angularVelocity = Vector3.zero;
+        // 5 cm along blade 1 sits exactly on start.
+        obj.transform.position += start - (blade.position + blade.up * 0.05f);
+        rb.velocity = dir * 9f;
+        rb.angularVelocity = Vector3.zero;
 
         // where the beam would hit the skin first; the tip depth is counted from here
         float entryT = 0f;

@@ -335,9 +335,9 @@ namespace WolverineClaws
             // Curl is the offset of the middle finger's second bone along the up normal. Its sign
             // shows which side is the palm, and the dorsal direction is the opposite side.
             float curl = mcCheck != null ? Vector3.Dot(mcCheck.position - m[1], uv) : 0f;
-            // When the finger offset is too small to trust (under span × RootSink), use the palm
+            // When the finger offset is too small to trust (under 5% of the span), use the palm
             // offset to set the sign instead.
-            if (Mathf.Abs(curl) < span * RootSink && s.Hand.Palm != null)
+            if (Mathf.Abs(curl) < span * 0.05f && s.Hand.Palm != null)
                 curl = Vector3.Dot(s.Hand.Palm.position - ctr, uv);
             Vector3 doorsal = (curl > 0f ? -uv : uv);
             a.Base = new Vector3[3]; a.Rot = new Quaternion[3];

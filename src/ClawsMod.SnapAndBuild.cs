@@ -90,7 +90,7 @@ namespace WolverineClaws
                 yield break;
             }
 
-            // ------- free-floating fallback (--no-lock) -------
+            // ------- free-floating fallback (WC_NOLOCK=1) -------
             var anchor = ToLocal(obj, in snap);
             // Uses the same slide rule as the locked path, but takes the span from the local
             // anchor instead.
@@ -234,7 +234,7 @@ namespace WolverineClaws
             so.stabberSharpness = StabberSharpness.ExtremelySharp;
             so.canStabberRunThrough = true;
             so.yourSteamId = 0;
-            // New sharpness-system parameters unless --old-sharp; the old system keeps the cloned thresholds.
+            // New sharpness-system parameters unless WC_OLDSHARP=1; the old system keeps the cloned thresholds.
             if (!_oldSharp)
             {
                 so.useNewSharpnessSettings = true;
@@ -244,11 +244,11 @@ namespace WolverineClaws
                 so.slicePower = 3;
                 so.slashingDamage = 300;
                 so.frictionCoefficient = 0.02f;
-                so.flatStabFrictionMultiplier = RootSink;
+                so.flatStabFrictionMultiplier = 0.05f;
                 so.tipAndBaseCanStab = false;
                 so.areaForMaximumChop = 0.075f;
                 so.stabDepthForMaxStabMultiplier = 0.02f;
-                so.areaForMaximumStab = RootSink;
+                so.areaForMaximumStab = 0.05f;
                 so.chopLockVelocityThreshold = 0.3f;
                 so.chopUnlockForceThreshold = 25;
                 so.chopInstantUnlockForceThreshold = 50;
@@ -344,7 +344,7 @@ namespace WolverineClaws
                 bladeCols[i] = stab;
 
                 // Dual-sided slash plane per claw at full claw length.
-                var b0 = ClawVisuals.MidLocal(RootSink, cl);
+                var b0 = ClawVisuals.MidLocal(0.05f, cl);
                 var f = ClawVisuals.TipLocal(cl);
                 var slashUp = Vector3.back;
                 // Slash forward is local back with its component along the blade removed, so it
@@ -356,12 +356,12 @@ namespace WolverineClaws
                     slashBottom = Child(pts, "Bottom", b0).transform,
                     slashTop = Child(pts, "Top", f).transform,
                     slashForward = Child(pts, "Forward", b0 + slashForward * 0.03f).transform,
-                    // Edge box only under --old-stab; otherwise the tip sphere may slice too.
+                    // Edge box only under WC_OLDSTAB=1; otherwise the tip sphere may slice too.
                     allowedColliders = new Il2CppReferenceArray<Collider>(_oldStab ? new Collider[] { edge } : new Collider[] { edge, stab })
                 };
                 slash[i] = mw;
                 bladeObjs[i] = blade;
-                // Blades fill slots 0 to 2 and tips fill slots 3 to 5. The --old-stab branch
+                // Blades fill slots 0 to 2 and tips fill slots 3 to 5. The WC_OLDSTAB branch
                 // relies on this layout when it takes only the first three.
                 bladeObjs[3 + i] = tipCol;
 
@@ -401,10 +401,10 @@ namespace WolverineClaws
             Child(gpRoot, "GrabPoint", Vector3.zero).transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
             var tb = Child(claws, "GrabTopAndBottom", Vector3.zero);
             // Top and bottom 5cm either side of the origin.
-            Child(tb, "Top", new Vector3(0f, RootSink, 0f));
+            Child(tb, "Top", new Vector3(0f, 0.05f, 0f));
             Child(tb, "Bottom", new Vector3(0f, -0.05f, 0f));
 
-            Child(claws, "orient", Vector3.up * RootSink);
+            Child(claws, "orient", Vector3.up * 0.05f);
 
             wrapper = claws.AddComponent<MeleeWeaponWrapper>();
             wrapper.meleeWeaponSO = so;
@@ -481,11 +481,11 @@ namespace WolverineClaws
                 // blade.
                 var side = outer.right * (Vector3.Dot(outer.position - blade.position, outer.right) >= 0f ? 1f : -1f);
                 var otip = Q(ClawVisuals.MidLocal(0.92f, L));
-                Shot(otip + side * 0.09f + oz * RootSink + oy * 0.02f, otip, dir + "03_tip_three_quarter.png", oz, 30f);
+                Shot(otip + side * 0.09f + oz * 0.05f + oy * 0.02f, otip, dir + "03_tip_three_quarter.png", oz, 30f);
                 var oe = Q(ClawVisuals.EdgeLocal(0.5f, L));
-                Shot(oe + side * 0.1f - oz * RootSink, oe, dir + "04_cutting_edge.png", oz, 22f);
+                Shot(oe + side * 0.1f - oz * 0.05f, oe, dir + "04_cutting_edge.png", oz, 22f);
                 var oe2 = Q(ClawVisuals.EdgeLocal(0.55f, L));
-                Shot(oe2 + side * RootSink - oz * 0.025f, oe2, dir + "05_cutting_edge_macro.png", oz, 20f);
+                Shot(oe2 + side * 0.05f - oz * 0.025f, oe2, dir + "05_cutting_edge_macro.png", oz, 20f);
                 var og = Q(ClawVisuals.GrindLocal(0.45f, L));
                 Shot(og + side * 0.1f + oz * 0.015f, og, dir + "06_grind_line_and_flat.png", oz, 20f);
                 var os = Q(ClawVisuals.MidLocal(0.4f, L));
