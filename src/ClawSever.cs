@@ -133,13 +133,13 @@ internal static class ClawSever
 
                 // few probes when the claw is still, a dense sweep when it is not, so nothing between
                 // two of them is missed
-                int NSteps = Mathf.Clamp(Mathf.CeilToInt(motion.magnitude / 0.015f), 1, 10);
+                int steps = Mathf.Clamp(Mathf.CeilToInt(motion.magnitude / 0.015f), 1, 10);
                 _anyNear = false;
                 // Probed from the current position back toward the old one, each probe a capsule
                 // between the interpolated markers.
-                for (int s = NSteps; s >= 1; s--)
+                for (int s = steps; s >= 1; s--)
                 {
-                    float t = s / (float)NSteps;
+                    float t = s / (float)steps;
                     foreach (var col in Physics.OverlapCapsule(
                         Vector3.Lerp(p0, b0, t), Vector3.Lerp(q0, t0, t),
                         0.006f, ~0, QueryTriggerInteraction.Ignore))
@@ -208,28 +208,28 @@ internal static class ClawSever
 
         // the edge's offset from the part's middle now; on the first contact of a swing, the offset
         // from where the edge was last frame becomes the entry direction
-        var cross = Across(middle, p0, p1, out var pT, out var clenT);
+        var cross = Across(middle, p0, p1, out var pT, out _);
         var tkey = (c.Bottom[i].Pointer, part.Pointer);
         if (!Tracks.TryGetValue(tkey, out var tr))
         {
             // The entry offset comes from last frame's line (q0, q1), the edge's position before
             // it reached the part.
-            var ccol = Across(middle, q0, q1, out _, out var cclen);
+            var entry = Across(middle, q0, q1, out _, out _);
             // how far from the middle the collider's surface lies in the entry direction, found by
             // casting a ray at the collider itself
             float half = 0f;
-            if (ccol.sqrMagnitude > 1e-8f)
+            if (entry.sqrMagnitude > 1e-8f)
             {
-                var d = ccol.normalized;
+                var d = entry.normalized;
                 // The ray starts 1 m outside the middle and looks back in, so half = 1 - hit
                 // distance; misses leave half at 0.
                 if (target.Raycast(new Ray(middle - d * 1f, d), out var surf, 1f)) half = 1f - surf.distance;
             }
             // An entry closer than max(1.2 cm, 40% of half) starts too near the middle to judge a
             // crossing, so the track stays invalid.
-            bool inU = ccol.magnitude >= Mathf.Max(0.012f, half * 0.4f);
-            tr = new Track { Entry = inU ? ccol : Vector3.zero, Valid = inU, Name = $"Blade{i} x {part.name}",
-                EntryMag = ccol.magnitude, Half = half };
+            bool valid = entry.magnitude >= Mathf.Max(0.012f, half * 0.4f);
+            tr = new Track { Entry = valid ? entry : Vector3.zero, Valid = valid, Name = $"Blade{i} x {part.name}",
+                EntryMag = entry.magnitude, Half = half };
             Tracks[tkey] = tr;
         }
         tr.Seen = now; tr.Steps++;

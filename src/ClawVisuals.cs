@@ -81,30 +81,30 @@ namespace WolverineClaws
             EdgeSpine(u, out float edge, out float spine);
             // Blade depth from edge to spine, clamped so the offsets derived from it are never
             // negative.
-            float edgi  = MathF.Max(spine - edge, 0f);
+            float depth = MathF.Max(spine - edge, 0f);
             // Half thickness: 2.6 mm at the root, down to about 0.13 mm at the tip (0.0052 * 0.82
             // * 0.06 * 0.5).
             float thick = BaseThick * (1f - 0.18f * u) * (1f - 0.94f * Smooth(0.70f, 1f, u)) * 0.5f;
             // Grind line sits 40% of the depth above the edge, the same fraction GrindLocal uses.
             // The bevel and lip are capped at 0.45 mm and 0.11 mm.
-            float FWd = edgi * 0.4f, grind = MathF.Min(0.00045f, edgi * 0.05f), lip = MathF.Min(0.00011f, thick * 0.25f);
+            float grindZ = depth * 0.4f, grind = MathF.Min(0.00045f, depth * 0.05f), lip = MathF.Min(0.00011f, thick * 0.25f);
             // Radius of the rounded back corner. It never exceeds the half thickness, so the arc
             // centre r stays at x ≥ 0.
-            float CutLip = MathF.Min(thick, MathF.Max(edgi - FWd, 0f) * 0.45f);
-            float pcut = 0.0001f * (1f - u);
-            float e = edge + FWd, s = spine - CutLip;
+            float cornerR = MathF.Min(thick, MathF.Max(depth - grindZ, 0f) * 0.45f);
+            float bulge = 0.0001f * (1f - u);
+            float e = edge + grindZ, s = spine - cornerR;
             Set(0, 0f, edge);
             Set(1, lip, edge + grind);
             Set(2, thick, e);
-            Set(3, thick + pcut * 0.87f, Lerp(e, s, 0.33333334f));
-            Set(4, thick + pcut * 0.87f, Lerp(e, s, 2f / 3f));
+            Set(3, thick + bulge * 0.87f, Lerp(e, s, 1f / 3f));
+            Set(4, thick + bulge * 0.87f, Lerp(e, s, 2f / 3f));
             Set(5, thick, s);
-            float r = thick - CutLip;
+            float r = thick - cornerR;
             for (int k = 1; k <= 3; k++)
             {
                 // Angles are pi/8, pi/4 and 3pi/8 around (r, s). Angle 0 is corner 5 itself.
                 float a = k * MathF.PI / 8f;
-                Set(5 + k, r + CutLip * MathF.Cos(a), s + CutLip * MathF.Sin(a));
+                Set(5 + k, r + cornerR * MathF.Cos(a), s + cornerR * MathF.Sin(a));
             } // rounded back corner
             Set(9, 0f, spine); // back peak
             // Corners 10 to 17 mirror corners 8 to 1 in X. Corners 0 and 9 lie on x = 0 and have
@@ -258,7 +258,7 @@ namespace WolverineClaws
             // arrays that are filled before this loop.
             Parallel.For(0, TexH, y =>
             {
-                float anotherV = y / (float)(TexH - 1);
+                float v = y / (float)(TexH - 1);
                 for (int x = 0; x < TexW; x++)
                 {
                     float ru = x / (float)(TexW - 1); // u across the claw's texture
@@ -266,38 +266,38 @@ namespace WolverineClaws
                     // ClawMesh, so the zone limits below line up with ring corners.
                     float fw = ru < 0.5f ? ru * 2f : (1f - ru) * 2f; // 0 = edge/bottom, 1 = back/top
                     int i = y * TexW + x;
-                    float streakJitter = ValueNoise(anotherV * 30f + colPhase[x], 21); // the streaks break up and don't run in one straight line
+                    float streakJitter = ValueNoise(v * 30f + colPhase[x], 21); // the streaks break up and don't run in one straight line
                     float streakJ = Lerp(colStreak[x], streakJitter, 0.35f);
-                    float chest = Fbm2(ru * 10f, anotherV * 26f, 51);
-                    float cutEdge, cutBack, streakU = 0, streakV = 0;
+                    float mottle = Fbm2(ru * 10f, v * 26f, 51);
+                    float smoothness, brightness, streakU = 0, streakV = 0;
                     // Zones by ring progress: edge bevel below 0.035, grind face up to 0.30, flat
                     // up to 0.86, rounded back beyond that.
-                    if (fw < UMicro) { cutEdge = 0.97f; cutBack = 1f; }
+                    if (fw < UMicro) { smoothness = 0.97f; brightness = 1f; }
                     else if (fw < UGrind)
                     {
                         float g = 1f - (fw - UMicro) / (UGrind - UMicro);
-                        cutEdge = Lerp(0.86f, 0.95f, g * g) - (colFine[x] - 0.5f) * 0.02f;
-                        cutBack = 0.93f + g * 0.05f;
+                        smoothness = Lerp(0.86f, 0.95f, g * g) - (colFine[x] - 0.5f) * 0.02f;
+                        brightness = 0.93f + g * 0.05f;
                     }
                     else if (fw < UFlatEnd)
                     {
-                        cutEdge = 0.71f + streakJ * 0.06f; cutBack = 0.85f + streakJ * 0.04f;
+                        smoothness = 0.71f + streakJ * 0.06f; brightness = 0.85f + streakJ * 0.04f;
                         streakU = (streakJ - 0.5f) * 0.045f;
                         // bright band just behind the grind line
                         float ru2 = (fw - (UGrind + 0.025f)) / 0.020f, bs = MathF.Exp(-ru2 * ru2);
-                        cutEdge += bs * 0.09f; cutBack += bs * 0.05f;
+                        smoothness += bs * 0.09f; brightness += bs * 0.05f;
                     }
                     else
                     {
-                        cutEdge = 0.63f + streakJ * 0.05f; cutBack = 0.81f + streakJ * 0.03f;
+                        smoothness = 0.63f + streakJ * 0.05f; brightness = 0.81f + streakJ * 0.03f;
                         streakU = (streakJ - 0.5f) * 0.04f;
                     }
-                    cutEdge -= (chest - 0.5f) * 0.07f; cutBack += (chest - 0.5f) * 0.02f;
+                    smoothness -= (mottle - 0.5f) * 0.07f; brightness += (mottle - 0.5f) * 0.02f;
                     // The first 5% of the length is darkened: tone drops to 72% and smoothness to
                     // 82% at the root.
-                    float ao = Smooth(0f, 0.05f, anotherV); // darker at the base
-                    cutBack *= Lerp(0.72f, 1f, ao); cutEdge *= Lerp(0.82f, 1f, ao);
-                    smooth[i] = cutEdge; tone[i] = cutBack; nx[i] = streakU; ny[i] = streakV;
+                    float ao = Smooth(0f, 0.05f, v); // darker at the base
+                    brightness *= Lerp(0.72f, 1f, ao); smoothness *= Lerp(0.82f, 1f, ao);
+                    smooth[i] = smoothness; tone[i] = brightness; nx[i] = streakU; ny[i] = streakV;
                 }
             });
             // scratches
@@ -306,13 +306,13 @@ namespace WolverineClaws
                 // Start points lie between progress 0.32 and 1, in a randomly chosen half of the
                 // texture.
                 float at = Lerp(UGrind + 0.02f, 1f, Rand(k, 41));
-                float perc = Rand(k, 46) < 0.5f ? at * 0.5f : 1f - at * 0.5f;
+                float startU = Rand(k, 46) < 0.5f ? at * 0.5f : 1f - at * 0.5f;
                 // a is the angle off the length axis, within ±0.4 rad. Each step moves one pixel
                 // along it.
-                float q = Rand(k, 42), a = (Rand(k, 43) - 0.5f) * 0.8f;
+                float startV = Rand(k, 42), a = (Rand(k, 43) - 0.5f) * 0.8f;
                 float lineLen = Lerp(80f, 900f, Rand(k, 44)), depth = Lerp(0.015f, 0.06f, Rand(k, 45));
                 float sa = MathF.Sin(a), ca = MathF.Cos(a);
-                float startX = perc * (TexW - 1), startY = q * (TexH - 1);
+                float startX = startU * (TexW - 1), startY = startV * (TexH - 1);
                 for (int t = 0; t < lineLen; t++)
                 {
                     int px = (int)MathF.Round(startX + sa * t), py = (int)MathF.Round(startY + ca * t);
@@ -342,25 +342,25 @@ namespace WolverineClaws
             var nrm = new Color32[n];
             Parallel.For(0, TexH, y =>
             {
-                for (int ok = 0; ok < TexW; ok++)
+                for (int x = 0; x < TexW; x++)
                 {
-                    int kx = y * TexW + ok;
-                    float px = Clamp01(tone[kx]);
-                    albedo[kx].r = (byte)(px * 250f);
-                    albedo[kx].g = (byte)(px * 245f);
-                    albedo[kx].b = (byte)(px * 236f);
-                    albedo[kx].a = 255;
+                    int i = y * TexW + x;
+                    float bright = Clamp01(tone[i]);
+                    albedo[i].r = (byte)(bright * 250f);
+                    albedo[i].g = (byte)(bright * 245f);
+                    albedo[i].b = (byte)(bright * 236f);
+                    albedo[i].a = 255;
                     // Metallic is full everywhere. Smoothness goes to alpha, which GetMaterial
                     // reads through _SmoothnessTextureChannel 0.
-                    mask[kx].r = 255; mask[kx].g = 0; mask[kx].b = 0; mask[kx].a = (byte)(Clamp01(smooth[kx]) * 255f);
-                    float kd = nx[kx], ox = ny[kx];
+                    mask[i].r = 255; mask[i].g = 0; mask[i].b = 0; mask[i].a = (byte)(Clamp01(smooth[i]) * 255f);
+                    float dx = nx[i], dy = ny[i];
                     // Normalises (nx, ny, 1); an undisturbed pixel encodes as about (127, 127,
                     // 255).
-                    float len = 1f / MathF.Sqrt(kd * kd + ox * ox + 1f);
-                    nrm[kx].r = (byte)((kd * len * 0.5f + 0.5f) * 255f);
-                    nrm[kx].g = (byte)((ox * len * 0.5f + 0.5f) * 255f);
-                    nrm[kx].b = (byte)((len * 0.5f + 0.5f) * 255f);
-                    nrm[kx].a = 255;
+                    float len = 1f / MathF.Sqrt(dx * dx + dy * dy + 1f);
+                    nrm[i].r = (byte)((dx * len * 0.5f + 0.5f) * 255f);
+                    nrm[i].g = (byte)((dy * len * 0.5f + 0.5f) * 255f);
+                    nrm[i].b = (byte)((len * 0.5f + 0.5f) * 255f);
+                    nrm[i].a = 255;
                 }
             });
 
@@ -391,15 +391,15 @@ namespace WolverineClaws
         private static Material BuildSpecularBloodMaterial(MelonLogger.Instance log, Material baseMat)
         {
             Material best = null; int bestScore = -1;
-            foreach (var y in Resources.FindObjectsOfTypeAll<Material>())
+            foreach (var m in Resources.FindObjectsOfTypeAll<Material>())
             {
-                if (y == null || y.shader == null || y.shader.name != SpecShader) continue;
-                string key = y.name.ToLower();
+                if (m == null || m.shader == null || m.shader.name != SpecShader) continue;
+                string key = m.name.ToLower();
                 // Names containing "dummy" score 0 and all others 1, plus 2 for blade-like names.
                 // Ties keep the first one found.
                 int score = key.Contains("dummy") ? 0 : 1;
                 if (key.Contains("knife") || key.Contains("blade") || key.Contains("metal") || key.Contains("sword")) score += 2;
-                if (score > bestScore) { bestScore = score; best = y; }
+                if (score > bestScore) { bestScore = score; best = m; }
             }
 
             Material mat;
@@ -424,15 +424,15 @@ namespace WolverineClaws
                 }
                 mat = new Material(baseMat) { name = "Adamantium", shader = shader };
             }
-            var UV = new Vector4(1f, 1f, 0f, 0f);
-            Tex("_BaseMap", _albedo);        V("_BaseMap_ST", UV);
-            Tex("_BumpMap", _normal);        V("_BumpMap_ST", UV);
+            var tiling = new Vector4(1f, 1f, 0f, 0f);
+            Tex("_BaseMap", _albedo);        V("_BaseMap_ST", tiling);
+            Tex("_BumpMap", _normal);        V("_BumpMap_ST", tiling);
             F("_BumpScale", 1f);
-            Tex("_MetallicGlossMap", _mask); V("_MatallicMap_ST", UV);
+            Tex("_MetallicGlossMap", _mask); V("_MatallicMap_ST", tiling);
             Tex("_EmissionMap", null);       C("_EmissionColor", Color.black);
             Tex("_HeightMap", null);         F("_HeightMapScale", 0f);
             Tex("_OcclusionMap", null);      F("_AmbientOcclusion", 1f);
-            V("_CustomTile", UV);
+            V("_CustomTile", tiling);
             C("_BaseColor", Color.white);
             Tex("_GoreTexture", null);       Tex("_GoreNormalTexture", null);
             F("_Metallic", 1f);              F("_Glossiness", 0.9f);
@@ -443,8 +443,7 @@ namespace WolverineClaws
             // Only raises the existing value to at least 0.8; it never lowers it.
             if (mat.HasProperty("_SplatSmoothness")) F("_SplatSmoothness", Math.Max(mat.GetFloat("_SplatSmoothness"), 0.8f));
             F("_SplatMetallic", 0f);
-            MelonLogger.Instance r = log;
-            r.Msg($"Claw material: '{SpecShader}' based on '{(best != null ? best.name : "shader only")}'");
+            log.Msg($"Claw material: '{SpecShader}' based on '{(best != null ? best.name : "shader only")}'");
             return mat;
         }
 
@@ -563,8 +562,8 @@ namespace WolverineClaws
             // Kept as the base for the later per-scene specular retries.
             _baseBloodMat = mat;
             mat.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            Material rd = BuildSpecularBloodMaterial(log, mat);
-            if (rd != null) { mat = rd; _matSpecular = true; }
+            Material specular = BuildSpecularBloodMaterial(log, mat);
+            if (specular != null) { mat = specular; _matSpecular = true; }
 
             // Marks this scene's specular attempt as done, whether or not it succeeded.
             _specTried = true;

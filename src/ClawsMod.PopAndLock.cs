@@ -56,21 +56,20 @@ namespace WolverineClaws
             }
             try
             {
-                GameObject raw = BuildRaw(s, out MeleeScriptableObject info2, out Il2CppReferenceArray<GameObject> extra,
+                GameObject raw = BuildRaw(s, out MeleeScriptableObject info, out Il2CppReferenceArray<GameObject> extra,
                     out Il2CppReferenceArray<Collider> extraColl, out MeleeWeaponWrapper extraW);
-                GameObject sockItem = loader.CreateMeleePrefab(raw, info2, extra, extraColl, extraW);
-                GameObject main = raw;
-                HVRGrabbable grab = main.GetComponent<HVRGrabbable>();
-                if (grab == null) grab = main.GetComponentInChildren<HVRGrabbable>(true);
+                GameObject sockItem = loader.CreateMeleePrefab(raw, info, extra, extraColl, extraW);
+                HVRGrabbable grab = raw.GetComponent<HVRGrabbable>();
+                if (grab == null) grab = raw.GetComponentInChildren<HVRGrabbable>(true);
                 if (_debugDump.Value)
                 {
-                    LoggerInstance.Msg("Claw weapon:\n" + Dump(main.transform, 0));
+                    LoggerInstance.Msg("Claw weapon:\n" + Dump(raw.transform, 0));
                     if (sockItem != null) LoggerInstance.Msg("Socket returned: " + sockItem.name + " parent=" + (sockItem.transform.parent ? sockItem.transform.parent.name : "-"));
                 }
                 if (grab == null)
                 {
                     LoggerInstance.Error("CreateMeleePrefab produced no HVRGrabbable");
-                    UnityEngine.Object.Destroy(main);
+                    UnityEngine.Object.Destroy(raw);
                     if (sockItem != null) UnityEngine.Object.Destroy(sockItem);
                     return;
                 }
@@ -92,16 +91,16 @@ namespace WolverineClaws
                 // they are released.
                 grab.StartingSocket = null;
                 grab.LinkStartingSocket = false;
-                main.transform.SetParent(null, true);
+                raw.transform.SetParent(null, true);
                 // The socket copy is not used. Only the raw object is kept as the claws.
-                if (sockItem != null && sockItem != main) UnityEngine.Object.Destroy(sockItem);
-                main.name = "WolverineClaws_" + Name(s);
+                if (sockItem != null && sockItem != raw) UnityEngine.Object.Destroy(sockItem);
+                raw.name = "WolverineClaws_" + Name(s);
                 Transform hand = s.Hand.transform;
-                main.transform.SetPositionAndRotation(hand.position, hand.rotation);
+                raw.transform.SetPositionAndRotation(hand.position, hand.rotation);
                 // When the knuckle anchor is on, the blades stay hidden until they have been
                 // snapped to the knuckles, so they never show in the wrong pose.
-                if (_anchorToKnuckles.Value) SetBladesVisible(main, false);
-                main.SetActive(true);
+                if (_anchorToKnuckles.Value) SetBladesVisible(raw, false);
+                raw.SetActive(true);
                 grab.OverrideGrabTrigger = true;
                 // ManualRelease keeps the claws held after the grip is let go. They leave the hand
                 // only when they are retracted.
@@ -109,7 +108,7 @@ namespace WolverineClaws
                 grab.ForceGrabbable = false;
                 // Lock every line grab point against rotating, repositioning or flipping, so the
                 // grip cannot slide the claws along the hand.
-                foreach (HVRPosableGrabPoint p in main.GetComponentsInChildren<HVRPosableGrabPoint>(true))
+                foreach (HVRPosableGrabPoint p in raw.GetComponentsInChildren<HVRPosableGrabPoint>(true))
                 {
                     p.LineCanRotate = false;
                     p.LineInitialCanRotate = false;
@@ -118,11 +117,11 @@ namespace WolverineClaws
                     p.LineInitialCanReposition = false;
                     p.CanLineFlip = false;
                 }
-                s.Claws = main;
+                s.Claws = raw;
                 // Grabbable stays null until GrabSoon confirms the grab. ClawButtonDown uses it to
                 // tell the claws apart from any other held object.
                 s.Grabbable = null;
-                MelonCoroutines.Start(GrabSoon(s, main, grab));
+                MelonCoroutines.Start(GrabSoon(s, raw, grab));
             }
             catch (Exception ex) { LoggerInstance.Error("Pop failed: " + ex); }
         }
@@ -339,9 +338,9 @@ namespace WolverineClaws
             // offset to set the sign instead.
             if (Mathf.Abs(curl) < span * 0.05f && s.Hand.Palm != null)
                 curl = Vector3.Dot(s.Hand.Palm.position - ctr, uv);
-            Vector3 doorsal = (curl > 0f ? -uv : uv);
+            Vector3 dorsal = (curl > 0f ? -uv : uv);
             a.Base = new Vector3[3]; a.Rot = new Quaternion[3];
-            a.Dir = toTip; a.Span = span; a.Centre = ctr; a.Axis = axis; a.Dorsal = doorsal; a.Ref = ph.transform; a.Curl = curl;
+            a.Dir = toTip; a.Span = span; a.Centre = ctr; a.Axis = axis; a.Dorsal = dorsal; a.Ref = ph.transform; a.Curl = curl;
             for (int i = 0; i < 3; i++)
             {
                 // The three blades sit in the gaps between neighbouring knuckles: index–middle,
@@ -349,16 +348,16 @@ namespace WolverineClaws
                 Vector3 km = (m[i] + m[i + 1]) * 0.5f; // between neighbouring knuckle centres
                 // Raise each base above the back of the hand and sink it toward the wrist. Both
                 // offsets scale with the span, so they fit any hand size.
-                a.Base[i] = km + doorsal * (KnuckleLift * span) - toTip * (RootSink * span);
-                Quaternion rot = Quaternion.LookRotation(doorsal, toTip);
+                a.Base[i] = km + dorsal * (KnuckleLift * span) - toTip * (RootSink * span);
+                Quaternion rot = Quaternion.LookRotation(dorsal, toTip);
                 if (i != 1 && _clawSplay.Value != 0f)
                 {
                     // blade0 fans out towards -axis, blade2 towards +axis.
-                    Quaternion sp = Quaternion.AngleAxis(_clawSplay.Value, doorsal);
+                    Quaternion sp = Quaternion.AngleAxis(_clawSplay.Value, dorsal);
                     float sign = i == 0 ? -1f : 1f;
                     // If the splay sign points the wrong way for this blade, flip it, so the outer
                     // blades always fan away from the centre blade.
-                    if (Vector3.Dot(sp * toTip, axis) * sign < 0f) sp = Quaternion.AngleAxis(-_clawSplay.Value, doorsal);
+                    if (Vector3.Dot(sp * toTip, axis) * sign < 0f) sp = Quaternion.AngleAxis(-_clawSplay.Value, dorsal);
                     rot = sp * rot;
                 }
                 a.Rot[i] = rot;

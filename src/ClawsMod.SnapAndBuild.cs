@@ -69,11 +69,11 @@ namespace WolverineClaws
 
                 // Slide retract: ease the claw back to the knuckles over 0.07s.
                 var full = s.Slide;
-                var t00 = Time.time;
-                while (Time.time - t00 < 0.07f)
+                var slideStart = Time.time;
+                while (Time.time - slideStart < 0.07f)
                 {
                     if (obj == null || s.Claws != obj) yield break;
-                    var u = (Time.time - t00) / 0.07f;
+                    var u = (Time.time - slideStart) / 0.07f;
                     // The ease-out is full * (1 - u²). At u = 0.5 three quarters of the slide
                     // remains, and it reaches zero at u = 1. The line after the loop forces
                     // exactly zero because the last frame rarely lands on u = 1.
@@ -311,7 +311,7 @@ namespace WolverineClaws
                 // 0.282.
                 var cl = i == 1 ? length : length * 0.94f;
                 // Splay: outer claws toe outward, the sign picked per claw from its offset.
-                var pitch = q;
+                var rot = q;
                 if (i != 1 && _clawSplay.Value != 0f)
                 {
                     var qa = Quaternion.AngleAxis(_clawSplay.Value, ap);
@@ -319,13 +319,13 @@ namespace WolverineClaws
                     // Picks the rotation that moves the blade toward the claw's own side: the dot
                     // product with up, times (i - 1), must be positive, so claw 0 leans down and
                     // claw 2 leans up.
-                    pitch = ((Vector3.Dot(qa * forward, Vector3.up) * (i - 1) > 0f) ? qa : qb) * q;
+                    rot = ((Vector3.Dot(qa * forward, Vector3.up) * (i - 1) > 0f) ? qa : qb) * q;
                 }
 
                 var blade = new GameObject($"Blade{i}") { tag = "Sharp" };
                 blade.transform.SetParent(colRoot.transform, false);
                 blade.transform.localPosition = off;
-                blade.transform.localRotation = pitch;
+                blade.transform.localRotation = rot;
                 blade.AddComponent<MeshFilter>().sharedMesh = ClawVisuals.ClawMesh(cl);
                 var mr = blade.AddComponent<MeshRenderer>();
                 if (claw != null) mr.sharedMaterial = claw;
@@ -379,15 +379,15 @@ namespace WolverineClaws
             }
 
             var midP = knuckleOff + forward * (length * 0.5f);
-            var dg = GameObject.CreatePrimitive(PrimitiveType.Quad);
-            dg.name = "SlicePlane";
+            var slicePlane = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            slicePlane.name = "SlicePlane";
             // The quad's collider is removed at once, not at frame end, so it never exists as a
             // contact surface. Only its transform serves as the slice plane.
-            Object.DestroyImmediate(dg.GetComponent<Collider>());
-            dg.GetComponent<MeshRenderer>().enabled = false;
-            dg.transform.SetParent(claws.transform, false);
-            dg.transform.localPosition = midP;
-            dg.transform.localRotation = q * Quaternion.Euler(0f, 0f, 90f);
+            Object.DestroyImmediate(slicePlane.GetComponent<Collider>());
+            slicePlane.GetComponent<MeshRenderer>().enabled = false;
+            slicePlane.transform.SetParent(claws.transform, false);
+            slicePlane.transform.localPosition = midP;
+            slicePlane.transform.localRotation = q * Quaternion.Euler(0f, 0f, 90f);
 
             // One stab rail through the claws' midpoint, spanning the full claw length.
             var stabLine = new GameObject("StabLine");

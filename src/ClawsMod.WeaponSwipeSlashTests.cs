@@ -15,7 +15,7 @@ public partial class ClawsMod : MelonMod
         // Which weapon to drive at the body: Sabre (a plain non-sharp stick) or Sabre_Sharp, so this
         // shows whether a weapon MADE sharp cuts in this game, not merely whether the claw does.
         var wname = System.Environment.GetEnvironmentVariable("WC_DRIVEWEAPON") ?? "Sabre";
-        float speed = float.TryParse(System.Environment.GetEnvironmentVariable("WC_DRIVESPEED"), out float dbS) ? dbS : 1f;
+        float speed = float.TryParse(System.Environment.GetEnvironmentVariable("WC_DRIVESPEED"), out float parsedSpeed) ? parsedSpeed : 1f;
         // Give the hand back its own grab first (HVR access is main-thread-only).
         s.Claws = null; s.Grabbable = null; s.Anchored = false;
         try { s.Hand.ForceRelease(); } catch { }
@@ -92,11 +92,11 @@ public partial class ClawsMod : MelonMod
 
         // Measured, not assumed: which face is nearer the thrust direction. A ray from that face out
         // the other side finds THAT edge whatever the bounds' orientation.
-        var bd = col.bounds.center;
+        var centre = col.bounds.center;
         // Each ray starts one metre outside the centre and looks back in, so it hits the face
         // nearest its start; both stay within the 2 m range for any collider under a metre deep.
-        col.Raycast(new Ray(bd - dir, dir), out var fRay, 2f);
-        col.Raycast(new Ray(bd + dir, -dir), out var bRay, 2f);
+        col.Raycast(new Ray(centre - dir, dir), out var fRay, 2f);
+        col.Raycast(new Ray(centre + dir, -dir), out var bRay, 2f);
         // frontT and backT are positions along the thrust axis, so backT - frontT is the chest's
         // depth along it, and the tip's depth is its own projection minus frontT.
         float frontT = Vector3.Dot(fRay.point, dir), backT = Vector3.Dot(bRay.point, dir);
@@ -135,7 +135,7 @@ public partial class ClawsMod : MelonMod
     /// side of the body to the other, along the measured blade edge.</summary>
     private System.Collections.IEnumerator SwipeTest(ClawsMod.Side s, UnityEngine.GameObject obj)
     {
-        float speed = float.TryParse(System.Environment.GetEnvironmentVariable("WC_DRIVESPEED"), out var ws) ? ws : 3f;
+        float speed = float.TryParse(System.Environment.GetEnvironmentVariable("WC_DRIVESPEED"), out var parsedSpeed) ? parsedSpeed : 3f;
         string want = (System.Environment.GetEnvironmentVariable("WC_SWIPEPART") ?? "neck").ToLower();
         // Any dummy template may be chosen; unset is the historic behaviour.
         string bodyTpl = System.Environment.GetEnvironmentVariable("WC_DRIVEBODY") ?? "HatterDummy";
@@ -195,7 +195,7 @@ public partial class ClawsMod : MelonMod
         // a velocity.
         if (freeze) foreach (var r in body.GetComponentsInChildren<UnityEngine.Rigidbody>())
         { r.velocity = Vector3.zero; r.angularVelocity = Vector3.zero; r.isKinematic = true; }
-        float gap = float.TryParse(System.Environment.GetEnvironmentVariable("WC_SWIPEGAP"), out var dbG) ? dbG : 0.24f;
+        float gap = float.TryParse(System.Environment.GetEnvironmentVariable("WC_SWIPEGAP"), out var parsedGap) ? parsedGap : 0.24f;
         // The target centre goes gap (default 24 cm) ahead of the strike point along the swipe, so
         // the blade reaches it after moving that far.
         body.position += mid + swipe * gap - col.bounds.center;
