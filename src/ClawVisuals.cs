@@ -37,7 +37,7 @@ namespace WolverineClaws
         // ring vertices that get a split UV seam
         private static readonly bool[] Hard = new bool[] { true, true, true, false, false, false, false, false, false, false, false, false, false, false, false, false, true, true };
         // progress (along U) of every ring vertex
-        private static readonly float[] RingU = new float[] { 0, 0.035f, 0.3f, 0.48666668f, 0.67333335f, 0.86f, 0.895f, 0.93f, 0.96500003f, 1f, 0.96500003f, 0.93f, 0.895f, 0.86f, 0.67333335f, 0.48666668f, 0.3f, 0.035f };
+        private static readonly float[] RingU = new float[] { 0, 0.035f, 0.3f, 0.48666668f, 0.67333335f, 0.86f, 0.895f, 0.93f, 0.965f, 1f, 0.965f, 0.93f, 0.895f, 0.86f, 0.67333335f, 0.48666668f, 0.3f, 0.035f };
 
         /// <summary>
         /// Equals EdgeLocal(1, len) and SpineLocal(1, len), since edge and spine both reach TipZ at

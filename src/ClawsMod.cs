@@ -34,7 +34,7 @@ public partial class ClawsMod : MelonMod
     private MelonPreferences_Entry<float>? _clawYaw;
     private MelonPreferences_Entry<float>? _clawPitch;
     private MelonPreferences_Entry<float>? _clawSplay;
-    private MelonPreferences_Entry<bool>? _requireGrip;
+    private MelonPreferences_Entry<bool>? _requireFist;
     private MelonPreferences_Entry<bool>? _debugDump;
     private MelonPreferences_Entry<bool>? _inputDebug;
     private MelonPreferences_Entry<bool>? _anchorToKnuckles;
@@ -252,9 +252,8 @@ public partial class ClawsMod : MelonMod
         _clawYaw = _cat.CreateEntry("ClawYaw", 0f, description: "Rotate claws around the grip axis (try 90/180/270 if they point the wrong way)");
         _clawPitch = _cat.CreateEntry("ClawPitch", 0f, description: "Tilt claws up/down");
         _clawSplay = _cat.CreateEntry("ClawSplay", 2.5f, description: "How much the outer claws fan out, in degrees");
-        // The entry is still created so existing configs keep the key; the code shown never reads
-        // its value.
-        _requireGrip = _cat.CreateEntry("RequireFist", false, description: "(unused) old fist+trigger control");
+        // The entry is still created so existing configs keep the key; nothing reads its value.
+        _requireFist = _cat.CreateEntry("RequireFist", false, description: "(unused) old fist+trigger control");
         _debugDump = _cat.CreateEntry("DebugDump", false, description: "Log the built claw hierarchy");
         _anchorToKnuckles = _cat.CreateEntry("AnchorToKnuckles", true,
             description: "Place claws between the knuckles of your actual hand (any hand size). Off = fixed placement using KnuckleOffset/ClawYaw/ClawPitch");
